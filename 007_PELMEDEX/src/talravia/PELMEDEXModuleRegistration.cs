@@ -4,6 +4,8 @@ using System.Runtime.InteropServices;
 // Registration for information on loaded I3 modules
 // This is used to troubleshoot If we believe that the library is being loaded multiple times in the same
 // process (For example if a duplicate copy of this library gets shipped to the bin folder)
+[assembly: talravia.PELMEDEXModuleRegistration]
+
 namespace talravia
 {
     /// <summary>

@@ -3,6 +3,8 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 
+[assembly: i3trace_dotnet_tracing.PELMEDEXModuleRegistration]
+
 namespace i3trace_dotnet_tracing
 {
     public class DllLoadUtilsWindows : DllLoadUtils

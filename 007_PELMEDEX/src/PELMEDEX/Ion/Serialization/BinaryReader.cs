@@ -538,7 +538,7 @@ namespace PELMEDEX.Ion.Serialization
                 // prefix and subcode must match.
                 return this.m_pBuffer[this.m_bufferPos] ==
                        impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Marker,
-                                                 (uint) impl.ESubcodeMarker.eSubcodeMarker_End);
+                                                 (byte) impl.ESubcodeMarker.eSubcodeMarker_End);
             }
         }
 
@@ -566,7 +566,7 @@ namespace PELMEDEX.Ion.Serialization
 
             if ((byte) nextTag ==
                    impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Marker,
-                                        (uint) impl.ESubcodeMarker.eSubcodeMarker_End))
+                                        (byte) impl.ESubcodeMarker.eSubcodeMarker_End))
             {
                 // The marker is popped before its end tag is consumed; if that read throws, the
                 // marker is already gone from the stack.
@@ -608,7 +608,7 @@ namespace PELMEDEX.Ion.Serialization
                 if (nextTag < 0 ||
                     (byte) nextTag !=
                        impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Marker,
-                                            (uint) impl.ESubcodeMarker.eSubcodeMarker_End))
+                                            (byte) impl.ESubcodeMarker.eSubcodeMarker_End))
                 {
                     throw new MarkerException(
                         "Inconsistent marker size: no end tag at end position");
@@ -700,7 +700,7 @@ namespace PELMEDEX.Ion.Serialization
                 // from a regular tag.
                 if ((byte) nextTag != impl.make_binary_tag_byte(
                                           impl.ETypePrefix.eTypePrefix_Sequence,
-                                          (uint) impl.ESubcodeSequence.eSubcodeSequence_End))
+                                          (byte) impl.ESubcodeSequence.eSubcodeSequence_End))
                 {
                     // The first element's tag is left in the stream for the caller to read.
                     ++this.m_sequencesStack.Peek().m_elements;
@@ -884,7 +884,7 @@ namespace PELMEDEX.Ion.Serialization
                 // We've reached the end
                 if ((byte) nextTag ==
                        impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Marker,
-                                            (uint) impl.ESubcodeMarker.eSubcodeMarker_End))
+                                            (byte) impl.ESubcodeMarker.eSubcodeMarker_End))
                 {
                     return;
                 }
@@ -3273,10 +3273,10 @@ namespace PELMEDEX.Ion.Serialization
 					break;
 
 				default:
-					// Single- and quad-precision subcodes are recognised but rejected as not
+					// Quadruple-precision subcodes are recognised but rejected as not
 					// supported.
-					if (subcode >= (int) impl.ESubcodeIEEE754.eSubcodeIEEE754_single_4 &&
-						subcode <= (int) impl.ESubcodeIEEE754.eSubcodeIEEE754_quad_16)
+					if (subcode >= (int) impl.ESubcodeIEEE754.eSubcodeIEEE754_quadruple_3 &&
+						subcode <= (int) impl.ESubcodeIEEE754.eSubcodeIEEE754_quadruple_16)
                     {
                         throw new NotSupportedException("Reading of quadruple IEEE-754 marshaled representation not yet supported");
                     }
@@ -3299,7 +3299,7 @@ namespace PELMEDEX.Ion.Serialization
         {
             int subcode = this.impl_read_tag_check_type(impl.ETypePrefix.eTypePrefix_String);
 
-            if (subcode == (int) impl.ESubcodeBinary.eSubcodeBinary_Size_0)
+            if (subcode == (int) impl.ESubcodeBinary.eSubcodeBinary_Empty)
             {
                 return string.Empty;
             }

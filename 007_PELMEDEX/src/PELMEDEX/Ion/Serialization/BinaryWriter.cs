@@ -909,7 +909,7 @@ namespace PELMEDEX.Ion.Serialization
         /// </summary>
         /// <remarks>Only one stream (binary or text) may be obtained for a single write element.  Closing the TextWriter will finalize the
         /// string.</remarks>
-        public override TextWriter GetStringWriteStream(int internalBufferSize)
+        public override System.IO.TextWriter GetStringWriteStream(int internalBufferSize)
         {
             FinalizePreviousElement();
             var stream = new TextWriterImpl(this, internalBufferSize);

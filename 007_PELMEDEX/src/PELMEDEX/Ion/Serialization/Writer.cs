@@ -361,7 +361,7 @@ namespace PELMEDEX.Ion.Serialization
       return GetBinaryWriteStream(4096);
     }
 
-    public virtual TextWriter GetStringWriteStream()
+    public virtual System.IO.TextWriter GetStringWriteStream()
     {
       return GetStringWriteStream(4096);
     }
@@ -462,7 +462,7 @@ namespace PELMEDEX.Ion.Serialization
     public abstract void Write(byte[] buffer, int index, int count);
     public abstract void Write(Stream stream);
     public abstract Stream GetBinaryWriteStream(int internalBufferSize);
-    public abstract TextWriter GetStringWriteStream(int internalBufferSize);
+    public abstract System.IO.TextWriter GetStringWriteStream(int internalBufferSize);
     public abstract void Write(TextReader reader);
 
     /// <summary>
