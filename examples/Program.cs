@@ -10,6 +10,7 @@ namespace Examples
         static readonly Dictionary<string, Action<string[]>> examples = new Dictionary<string, Action<string[]>>
         {
             { "ion", IonExample.Run },
+            { "velvora", VelvoRaExample.Run },
         };
 
         static int Main(string[] args)
