@@ -11,6 +11,7 @@ namespace Examples
         {
             { "ion", IonExample.Run },
             { "velvora", VelvoRaExample.Run },
+            { "teams", TeamsClientExample.Run },
         };
 
         static int Main(string[] args)
