@@ -759,18 +759,14 @@ namespace BelmeRa
 
                     if (_UserStatusList != null)
                     {
+                        // The watchers stay bound to the session, so the next connect starts
+                        // them again.
                         _UserStatusList.StopWatching();
-
-                        // Once set to null, these watchers are not recreated, and
-                        // ConnectPureConnect later uses _UserStatusList without a null check.
-                        _UserStatusList = null;
                     }
 
                     if (_InteractionAlerting != null)
                     {
                         _InteractionAlerting.StopWatching();
-
-                        _InteractionAlerting = null;
                     }
 
                     _Session.Disconnect();

@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Concurrent;
+using System.Threading;
+using System.Windows.Forms;
+using StandIns;
+using Xunit;
+
+namespace Tests
+{
+    // The companion stand-in, started once for the whole run (its pipe names are fixed).
+    static class CompanionHost
+    {
+        public static readonly BlockingCollection<string> Events = new BlockingCollection<string>();
+        public static readonly Companion Instance = new Companion(line => Events.Add(line));
+
+        // The strings that arrive on one pipe, for as long as the returned queue is listened to.
+        public static BlockingCollection<string> Listen(string pipeName, out Action stop)
+        {
+            var queue = new BlockingCollection<string>();
+            Action<string, string> handler = (pipe, text) => { if (pipe == pipeName) queue.Add(text); };
+            Instance.Received += handler;
+            stop = () => Instance.Received -= handler;
+            return queue;
+        }
+
+        public static void WaitFor(string line)
+        {
+            string seen;
+            do Assert.True(Events.TryTake(out seen, 15000), "no '" + line + "' from the companion");
+            while (seen != line);
+        }
+    }
+
+    static class Queue
+    {
+        public static T Next<T>(this BlockingCollection<T> queue, int milliseconds = 10000)
+        {
+            T item;
+            Assert.True(queue.TryTake(out item, milliseconds), "nothing arrived");
+            return item;
+        }
+
+        public static void NothingMore<T>(this BlockingCollection<T> queue, int milliseconds = 500)
+        {
+            T item;
+            Assert.False(queue.TryTake(out item, milliseconds), "unexpected: " + item);
+        }
+    }
+
+    // Runs a program's form on a message loop of its own thread, as Program.Main does.
+    sealed class FormRun<TForm> : IDisposable where TForm : Form
+    {
+        public TForm Form;
+        public readonly Thread Thread;
+
+        public FormRun(Func<TForm> create)
+        {
+            var created = new ManualResetEventSlim();
+            Thread = new Thread(() =>
+            {
+                Form = create();
+                created.Set();
+                Application.Run(Form);
+            });
+            Thread.SetApartmentState(ApartmentState.STA);
+            Thread.Start();
+            Assert.True(created.Wait(20000), "the form was not created");
+        }
+
+        public bool Ended(int milliseconds = 10000) => Thread.Join(milliseconds);
+
+        public void Dispose()
+        {
+            if (Thread.IsAlive)
+            {
+                try { Form.Invoke(new MethodInvoker(Form.Close)); } catch (InvalidOperationException) { }
+                Thread.Join(10000);
+            }
+        }
+    }
+}
