@@ -62,7 +62,7 @@ namespace FlowAppWrapper
             {
                 // The reader is started inside the connect callback so DataReceived fires for
                 // incoming strings.
-                gClientPipe = new ClientPipe("LorrenexConnectPipe", "LorrenexConnectPipe", 
+                gClientPipe = new ClientPipe("LorrenexConnectPipe", ".", 
                     p =>
                     {
                         p.StartStringReaderAsync();
