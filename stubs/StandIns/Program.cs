@@ -19,6 +19,7 @@ namespace StandIns
         {
             { "companion", args => new Companion(Console.WriteLine) },
             { "pureconnect", args => new PureConnect(args, Console.WriteLine) },
+            { "cloud", args => new Cloud(args, Console.WriteLine) },
         };
 
         public static int Main(string[] args)
