@@ -11,6 +11,7 @@ namespace Examples
         {
             { "ion", IonExample.Run },
             { "velvora", VelvoRaExample.Run },
+            { "communicator", CommunicatorExample.Run },
             { "selrebex", SelrebexExample.Run },
             { "tracing", TracingExample.Run },
             { "teams", TeamsClientExample.Run },

@@ -24,6 +24,13 @@ namespace Tests
 
         static string DatabaseLog() => File.ReadAllText(Path.Combine(SavePath, Database.LogFileName));
 
+        // The trackers start last in StartFlowApp: wait until their start is logged.
+        static void WaitForTheStart()
+        {
+            for (int i = 0; i < 100 && !(File.Exists(Path.Combine(SavePath, Database.LogFileName)) && DatabaseLog().Contains("Trackers started")); i++)
+                System.Threading.Thread.Sleep(100);
+        }
+
         // FlowAppWrapper started as Program.Main starts it, with the companion; each run begins as a
         // fresh process would, with no singletons and no data.
         sealed class Run : IDisposable
@@ -45,8 +52,7 @@ namespace Tests
                 CompanionHost.WaitFor("[" + Pipe + "] connected");
                 Assert.Equal(ClientPipe.SkypeWindowFound, Messages.Next());
                 Assert.Equal(Started, Messages.Next());
-                // StartFlowApp runs in Load: wait until the window's thread is past it.
-                OnUiThread(() => { });
+                WaitForTheStart();
             }
 
             public T Get<T>(string name) => Field<T>(App.Form, name);
@@ -135,9 +141,7 @@ namespace Tests
                     CompanionHost.WaitFor("[" + Pipe + "] connected");
                     Assert.Equal(ClientPipe.SkypeWindowFound, messages.Next(20000));
                     Assert.Equal(Started, messages.Next());
-                    // The trackers start after FlowLight: wait until the start is logged.
-                    for (int i = 0; i < 100 && !(File.Exists(Path.Combine(SavePath, Database.LogFileName)) && DatabaseLog().Contains("Trackers started")); i++)
-                        System.Threading.Thread.Sleep(100);
+                    WaitForTheStart();
                     CompanionHost.Instance.Send(Pipe, ClientPipe.CurrentPresenceStatusRequest);
                     Assert.True(process.WaitForExit(20000));
                     Assert.Equal(1, process.ExitCode);

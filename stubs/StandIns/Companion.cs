@@ -37,12 +37,24 @@ namespace StandIns
                 {
                     return;
                 }
-                var pipe = new ServerPipe(name, p =>
+                ServerPipe pipe;
+                try
+                {
+                    pipe = new ServerPipe(name, Connected);
+                }
+                catch (System.IO.IOException e)
+                {
+                    // The pipe that just closed may still hold the name for a moment.
+                    output("[" + name + "] cannot serve yet: " + e.Message);
+                    new System.Threading.Thread(() => { System.Threading.Thread.Sleep(200); Serve(name); }) { IsBackground = true }.Start();
+                    return;
+                }
+                void Connected(ServerPipe p)
                 {
                     lock (pipes) connected.Add(p);
                     output("[" + name + "] connected");
                     p.StartStringReaderAsync();
-                });
+                }
                 pipe.DataReceived += (sender, e) =>
                 {
                     output("[" + name + "] " + e.String);

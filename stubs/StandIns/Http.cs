@@ -23,10 +23,12 @@ namespace StandIns
                 return reader.ReadToEnd();
         }
 
-        public static void Answer(WebSocketSharp.Net.HttpListenerResponse response, int status, string json)
+        public static void Answer(WebSocketSharp.Net.HttpListenerResponse response, int status, string json, string description = null)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(json);
             response.StatusCode = status;
+            if (description != null)
+                response.StatusDescription = description;
             response.ContentType = "application/json";
             response.ContentLength64 = bytes.Length;
             response.OutputStream.Write(bytes, 0, bytes.Length);

@@ -20,6 +20,7 @@ namespace StandIns
             { "companion", args => new Companion(Console.WriteLine) },
             { "pureconnect", args => new PureConnect(args, Console.WriteLine) },
             { "cloud", args => new Cloud(args, Console.WriteLine) },
+            { "ucclient", args => new UcClient(args, Console.WriteLine) },
         };
 
         public static int Main(string[] args)
