@@ -16,13 +16,15 @@ namespace Tests
         // BelmeRa started as Program.Main starts it, with the companion and a PureConnect server.
         sealed class Run : IDisposable
         {
-            public readonly PureConnect Server = new PureConnect(new[] { "0", "alice=secret", Environment.UserName }, line => { });
+            public readonly BlockingCollection<string> ServerLog = new BlockingCollection<string>();
+            public readonly PureConnect Server;
             public readonly BlockingCollection<string> Replies;
             public readonly FormRun<BelmeRaForm> App;
             readonly Action stopListening;
 
             public Run()
             {
+                Server = new PureConnect(new[] { "0", "alice=secret", Environment.UserName }, ServerLog.Add);
                 Replies = CompanionHost.Listen(Pipe, out stopListening);
                 App = new FormRun<BelmeRaForm>(() => new BelmeRaForm());
                 CompanionHost.WaitFor("[" + Pipe + "] connected");
@@ -154,6 +156,7 @@ namespace Tests
             {
                 run.ConnectAndWatch();
                 run.Send(new { bCmdDisconnect = true });
+                while (run.ServerLog.Next() != "pureconnect < LOGOUT") { }
                 run.Server.Handle("status alice True False - Meeting");
                 run.Replies.NothingMore();
 

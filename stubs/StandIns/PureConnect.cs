@@ -109,7 +109,7 @@ namespace StandIns
             lock (sessions) targets = sessions.Where(s => s.Key == user).Select(s => s.Value).ToList();
             foreach (StreamWriter writer in targets)
             {
-                try { Write(writer, line); } catch (IOException) { }
+                try { Write(writer, line); } catch (IOException) { } catch (ObjectDisposedException) { }
             }
         }
 
