@@ -71,15 +71,7 @@ namespace Tests
             Assert.True((bool)isAnotherInstanceRunning.Invoke(null, null));
 
             using (var run = new Run())
-            {
-                bool visible = true;
-                for (int i = 0; i < 50 && visible; i++)
-                {
-                    System.Threading.Thread.Sleep(100);
-                    visible = (bool)run.App.Form.Invoke(new Func<bool>(() => run.App.Form.Visible));
-                }
-                Assert.False(visible);
-            }
+                Assert.True(run.App.Hidden());
         }
 
         [Fact]

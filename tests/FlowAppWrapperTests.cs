@@ -24,7 +24,7 @@ namespace Tests
 
         static string DatabaseLog() => File.ReadAllText(Path.Combine(SavePath, Database.LogFileName));
 
-        // The trackers start last in StartFlowApp: wait until their start is logged.
+        // The trackers start last in StartFlowApp: wait until the process logged their start.
         static void WaitForTheStart()
         {
             for (int i = 0; i < 100 && !(File.Exists(Path.Combine(SavePath, Database.LogFileName)) && DatabaseLog().Contains("Trackers started")); i++)
@@ -52,7 +52,6 @@ namespace Tests
                 CompanionHost.WaitFor("[" + Pipe + "] connected");
                 Assert.Equal(ClientPipe.SkypeWindowFound, Messages.Next());
                 Assert.Equal(Started, Messages.Next());
-                WaitForTheStart();
             }
 
             public T Get<T>(string name) => Field<T>(App.Form, name);
@@ -83,7 +82,7 @@ namespace Tests
                 Assert.All(trackers, t => Assert.True(t.IsRunning));
                 Assert.True(Database.GetInstance().IsConnected);
                 Assert.Contains("Trackers started: No application version data available, loaded: 3, enabled: Windows Activity Tracker, User Input Tracker, Flow Tracker", DatabaseLog());
-                Assert.False((bool)run.App.Form.Invoke(new Func<bool>(() => run.App.Form.Visible)));
+                Assert.True(run.App.Hidden());
             }
         }
 

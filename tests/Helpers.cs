@@ -55,19 +55,32 @@ namespace Tests
 
         public FormRun(Func<TForm> create)
         {
-            var created = new ManualResetEventSlim();
+            // Ready once the program's own Load handlers have run.
+            var loaded = new ManualResetEventSlim();
             Thread = new Thread(() =>
             {
                 Form = create();
-                created.Set();
+                Form.Load += (sender, e) => loaded.Set();
                 Application.Run(Form);
             });
             Thread.SetApartmentState(ApartmentState.STA);
             Thread.Start();
-            Assert.True(created.Wait(20000), "the form was not created");
+            Assert.True(loaded.Wait(20000), "the form was not loaded");
         }
 
         public bool Ended(int milliseconds = 10000) => Thread.Join(milliseconds);
+
+        // Whether the window, shown and loaded, is hidden within five seconds.
+        public bool Hidden()
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                if (!(bool)Form.Invoke(new Func<bool>(() => Form.Visible)))
+                    return true;
+                Thread.Sleep(100);
+            }
+            return false;
+        }
 
         public void Dispose()
         {
