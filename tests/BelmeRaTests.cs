@@ -65,10 +65,7 @@ namespace Tests
         [Fact]
         public void StartsOnceHiddenWithThePipeConnected()
         {
-            var isAnotherInstanceRunning = typeof(BelmeRaForm).Assembly.GetType("BelmeRa.Program")
-                .GetMethod("IsAnotherInstanceRunning", BindingFlags.NonPublic | BindingFlags.Static);
-            isAnotherInstanceRunning.Invoke(null, null);
-            Assert.True((bool)isAnotherInstanceRunning.Invoke(null, null));
+            ProgramMethods.SecondCheckFindsTheFirst(typeof(BelmeRaForm), "BelmeRa.Program", "IsAnotherInstanceRunning");
 
             using (var run = new Run())
                 Assert.True(run.App.Hidden());

@@ -70,10 +70,7 @@ namespace Tests
         [Fact]
         public void StartsOnceHiddenAndStartsTheFlowApp()
         {
-            var isAlreadyRunning = typeof(FlowAppWrapperForm).Assembly.GetType("FlowAppWrapper.Program")
-                .GetMethod("IsAlreadyRunning", BindingFlags.NonPublic | BindingFlags.Static);
-            isAlreadyRunning.Invoke(null, null);
-            Assert.True((bool)isAlreadyRunning.Invoke(null, null));
+            ProgramMethods.SecondCheckFindsTheFirst(typeof(FlowAppWrapperForm), "FlowAppWrapper.Program", "IsAlreadyRunning");
 
             using (var run = new Run())
             {

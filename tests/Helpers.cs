@@ -31,6 +31,31 @@ namespace Tests
         }
     }
 
+    static class ProgramMethods
+    {
+        // Calls a private static method of a program's Program class.
+        public static object Call(Type inProgramAssembly, string programType, string method, params object[] args) =>
+            inProgramAssembly.Assembly.GetType(programType)
+                .GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, args);
+
+        // The single-instance check: once a copy has made its mutex, the next check finds it.
+        public static void SecondCheckFindsTheFirst(Type inProgramAssembly, string programType, string method)
+        {
+            Call(inProgramAssembly, programType, method);
+            Assert.True((bool)Call(inProgramAssembly, programType, method));
+        }
+
+        public static string ConsoleOf(Action action)
+        {
+            var before = Console.Out;
+            var output = new System.IO.StringWriter();
+            Console.SetOut(output);
+            try { action(); }
+            finally { Console.SetOut(before); }
+            return output.ToString();
+        }
+    }
+
     static class Queue
     {
         public static T Next<T>(this BlockingCollection<T> queue, int milliseconds = 10000)

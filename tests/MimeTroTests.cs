@@ -1,4 +1,3 @@
-using System.Reflection;
 using Microsoft.Win32;
 using Xunit;
 
@@ -9,8 +8,7 @@ namespace Tests
         const string Path = @"SOFTWARE\WOW6432Node\Lorrenex\FeatureLicense";
 
         static void Run(params string[] args) =>
-            typeof(MimeTro.Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new object[] { args });
+            ProgramMethods.Call(typeof(MimeTro.Program), "MimeTro.Program", "Main", new object[] { args });
 
         static RegistryKey Open() =>
             RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(Path);
@@ -29,9 +27,13 @@ namespace Tests
         [Fact]
         public void NoArgumentOrNothingToRemoveDoesNothing()
         {
-            Run("removeLicenseKey");
-            Run();
-            Run("removeLicenseKey");
+            string output = ProgramMethods.ConsoleOf(() =>
+            {
+                Run("removeLicenseKey");
+                Run();
+                Run("removeLicenseKey");
+            });
+            Assert.Equal("", output);
             Assert.Null(Open());
         }
     }
