@@ -101,9 +101,10 @@ namespace Tests
             writer.Write(true); writer.Write(-42); writer.Write(ulong.MaxValue); writer.Write(2.5);
             writer.Write("a\"b"); writer.Write(new List<int> { 1, 2 }); writer.WriteNull();
             writer.Write(Guid.Empty); writer.Write(new byte[] { 1, 2, 3 });
+            writer.Write(new DateTime(2020, 4, 12, 3, 59, 1, 345));
             writer.WriteMarkerEnd();
             writer.Flush();
-            Assert.Equal("{Y-42XffffffffffffffffR4004\"a~22b\"(2+1,+2)ZK[AQID]}", text.ToString());
+            Assert.Equal("{Y-42XffffffffffffffffR4004\"a~22b\"(2+1,+2)ZK[AQID]T20200412035901.345}", text.ToString());
         }
 
         [Fact]

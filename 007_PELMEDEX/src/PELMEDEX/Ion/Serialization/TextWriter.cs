@@ -407,7 +407,7 @@ namespace PELMEDEX.Ion.Serialization
             if (second != 0 || microSecond != 0)
                 timeStr += second.ToString("D2");
             if (microSecond != 0)
-                timeStr += "." + microSecond.ToString("D9").TrimEnd('0');
+                timeStr += "." + microSecond.ToString("D6").TrimEnd('0');
 
 
             write_chars(timeStr);
