@@ -10,7 +10,9 @@ public sealed class ScopeTrace : IDisposable
 {
 	private readonly Int32 m_handle;
 	private readonly Int32 m_traceLevel;
-	private readonly StackFrame m_callStack;
+	private readonly String m_functionName;
+	private readonly String m_fileName;
+	private readonly Int32 m_lineNumber;
 	private readonly String m_format;
 	private readonly Object[] m_data;
 	private readonly Stopwatch m_elapsed;
@@ -34,10 +36,12 @@ public sealed class ScopeTrace : IDisposable
 		}
 		m_handle = handle;
 		m_traceLevel = traceLevel;
-		m_callStack = callStack;
+		m_functionName = Impl.GetTraceFunctionNameFromStackFrame(callStack);
+		m_fileName = callStack == null ? String.Empty : callStack.GetFileName();
+		m_lineNumber = callStack == null ? 0 : callStack.GetFileLineNumber();
 		m_format = format ?? String.Empty;
 		m_data = data ?? new Object[0];
-		I3Trace.wrap_enter_scope(m_handle, m_traceLevel, Impl.GetTraceFunctionNameFromStackFrame(m_callStack), m_callStack == null ? String.Empty : m_callStack.GetFileName(), m_callStack == null ? 0 : m_callStack.GetFileLineNumber(), m_format, m_data);
+		I3Trace.wrap_enter_scope(m_handle, m_traceLevel, m_functionName, m_fileName, m_lineNumber, m_format, m_data);
 		m_elapsed = Stopwatch.StartNew();
 	}
 
@@ -52,6 +56,6 @@ public sealed class ScopeTrace : IDisposable
 		Object[] data = new Object[m_data.Length + 1];
 		m_data.CopyTo(data, 0);
 		data[m_data.Length] = m_elapsed.Elapsed.TotalMilliseconds.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
-		I3Trace.wrap_exit_scope(m_handle, m_traceLevel, Impl.GetTraceFunctionNameFromStackFrame(m_callStack), m_callStack == null ? String.Empty : m_callStack.GetFileName(), m_callStack == null ? 0 : m_callStack.GetFileLineNumber(), m_format + " elapsed={" + m_data.Length + "}ms", data);
+		I3Trace.wrap_exit_scope(m_handle, m_traceLevel, m_functionName, m_fileName, m_lineNumber, m_format + " elapsed={" + m_data.Length + "}ms", data);
 	}
 }
