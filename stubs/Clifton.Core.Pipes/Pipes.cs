@@ -126,8 +126,6 @@ namespace Clifton.Core.Pipes
     {
         private readonly NamedPipeServerStream serverStream;
 
-        public event EventHandler<EventArgs> Connected;
-
         // Waits for one client in the background; onConnected runs once it is there.
         public ServerPipe(string pipeName, Action<ServerPipe> onConnected)
         {
@@ -144,7 +142,6 @@ namespace Clifton.Core.Pipes
                     return;
                 }
                 onConnected?.Invoke(this);
-                Connected?.Invoke(this, EventArgs.Empty);
             }) { IsBackground = true, Name = "pipe server" };
             waiter.Start();
         }
