@@ -100,6 +100,8 @@ namespace Tests
             {
                 run.Send(ClientPipe.StatusRequest);
                 Assert.Equal(Started, run.Messages.Next());
+                run.Send(ClientPipe.CurrentPresenceStatusRequest);
+                Assert.Equal(Started, run.Messages.Next());
             }
         }
 
@@ -138,7 +140,7 @@ namespace Tests
                     Assert.Equal(ClientPipe.SkypeWindowFound, messages.Next(20000));
                     Assert.Equal(Started, messages.Next());
                     WaitForTheStart();
-                    CompanionHost.Instance.Send(Pipe, ClientPipe.CurrentPresenceStatusRequest);
+                    CompanionHost.Instance.Send(Pipe, ClientPipe.StopRequest);
                     Assert.True(process.WaitForExit(20000));
                     Assert.Equal(1, process.ExitCode);
                     Assert.EndsWith("Application shutdown" + Environment.NewLine, DatabaseLog());

@@ -179,7 +179,7 @@ namespace FlowAppWrapper
             {
                 // Matching uses Contains, not equality, so the order of these checks decides which
                 // branch handles a message that holds more than one marker.
-                if( receivedStringData.Contains(ClientPipe.StatusRequest) )
+                if( receivedStringData.Contains(ClientPipe.StatusRequest) || receivedStringData.Contains(ClientPipe.CurrentPresenceStatusRequest) )
                 {
                     var status = FlowLight.Handler.GetInstance().CurrentFlowlightStatus();
                     var source = FlowLight.Handler.GetInstance().CurrentPresenceSource();
@@ -216,7 +216,7 @@ namespace FlowAppWrapper
                     fh.SkypeForBusinessEnabled = bSkypeForBusinessEnabled;
                     gForm.gFlowTracker.SetSetting_Application_Blacklist(strApplicationBlacklist);
                 }
-                else if (receivedStringData.Contains(ClientPipe.CurrentPresenceStatusRequest))
+                else if (receivedStringData.Contains(ClientPipe.StopRequest))
                 {
                     // This message stops the trackers, closes the pipe and ends the process. No
                     // status is sent back.

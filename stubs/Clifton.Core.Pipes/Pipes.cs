@@ -90,11 +90,13 @@ namespace Clifton.Core.Pipes
 
     public class ClientPipe : BasicPipe
     {
-        // Messages exchanged with the companion app. None holds another, since FlowAppWrapper
-        // tells them apart with Contains.
+        // Messages exchanged with the companion app. FlowAppWrapper tells them apart with
+        // Contains: CurrentPresenceStatusRequest holds StatusRequest and is answered alike, and no
+        // other holds another.
         public const string StatusRequest = "StatusRequest";
         public const string SettingData = "SettingData";
-        public const string CurrentPresenceStatusRequest = "CurrentPresenceStop";
+        public const string CurrentPresenceStatusRequest = "CurrentPresenceStatusRequest";
+        public const string StopRequest = "StopRequest";
         public const string SkypeWindowFound = "SkypeWindowFound";
         private const string PresenceStatus = "PresenceStatus";
 
