@@ -14,10 +14,10 @@ namespace BelmeRa
         static string sLogFile = String.Empty;
 
         /// <summary>
-        /// Starts signalled so that the first write goes through. WriteToLog resets it while
-        /// appending.
+        /// Starts signalled so that the first write goes through. Each wait lets one writer through
+        /// and resets it at once, so appends never overlap.
         /// </summary>
-        internal static EventWaitHandle _waitHandle = new EventWaitHandle(true, EventResetMode.ManualReset);
+        internal static EventWaitHandle _waitHandle = new EventWaitHandle(true, EventResetMode.AutoReset);
 
         /// <summary>
         /// Creates %AppData%\PureConnectAddIn\Log.txt if it is missing. All IO errors are

@@ -121,10 +121,10 @@ namespace BelmeRa
         private ClientPipe ThePipe;
 
         /// <summary>
-        /// Starts signalled so that the first SetOutlookStatus call goes through. It is reset while
-        /// one status is mapped and sent.
+        /// Starts signalled so that the first SetOutlookStatus call goes through. Each wait lets one
+        /// call through and resets it at once, while that status is mapped and sent.
         /// </summary>
-        internal EventWaitHandle writeGate = new EventWaitHandle(true, EventResetMode.ManualReset);
+        internal EventWaitHandle writeGate = new EventWaitHandle(true, EventResetMode.AutoReset);
 
         private string szServerName = "";
 
@@ -825,8 +825,7 @@ namespace BelmeRa
 
             LogThis("Incoming OnCall: " + isOnCall.ToString());
 
-            // Wait-then-reset lets one status through at a time. Two threads can both pass the
-            // wait before either resets it, so callers are not strictly serialized.
+            // One status at a time: the wait itself resets the gate.
             writeGate.WaitOne();
 
             writeGate.Reset();
