@@ -49,8 +49,8 @@ namespace Tests
                 w.Write(""); w.Write("abc"); w.Write(longText); w.Write("déjà vu");
                 w.Write(guid); w.Write(time);
                 w.Write(TimeSpan.FromSeconds(90)); w.Write(TimeSpan.MaxValue);
-                w.Write(new byte[] { 1, 2, 3 });
-                using (var s = w.GetBinaryWriteStream()) s.Write(new byte[] { 9, 8 }, 0, 2);
+                w.Write(new byte[] { 1, 2, 3 }); w.Write(new byte[0], 0, 0);
+                using (var s = w.GetBinaryWriteStream()) { s.Write(new byte[] { 9, 8 }, 0, 2); s.Close(); }
                 using (var s = w.GetStringWriteStream()) s.Write("streamed");
                 w.WriteNull();
                 w.Write(new List<int> { 1, 2, 3 });
@@ -73,7 +73,7 @@ namespace Tests
             Assert.Equal(longText, reader.ReadString()); Assert.Equal("déjà vu", reader.ReadString());
             Assert.Equal(guid, reader.ReadGuid()); Assert.Equal(time, reader.ReadAbsoluteTime().ToUniversalTime());
             Assert.Equal(TimeSpan.FromSeconds(90), reader.ReadRelativeTime()); Assert.Equal(TimeSpan.MaxValue, reader.ReadRelativeTime());
-            Assert.Equal(new byte[] { 1, 2, 3 }, reader.ReadBinary());
+            Assert.Equal(new byte[] { 1, 2, 3 }, reader.ReadBinary()); Assert.Empty(reader.ReadBinary());
             Assert.Equal(new byte[] { 9, 8 }, reader.ReadBinary());
             Assert.Equal("streamed", reader.ReadStringStream().ReadToEnd());
             Assert.True(reader.TryReadNull());
@@ -90,6 +90,13 @@ namespace Tests
             var q = new Point(); reader.Read(q);
             Assert.Equal(8, q.X); Assert.Equal("q", q.Name);
             Assert.True(reader.IsEof);
+
+            // Sized markers, as other writers make them: the rest of the marker is skipped to its
+            // end tag, after a partial read or as a whole element.
+            reader = new IonBinaryReader(new MemoryStream(new byte[] { 0xB4, 0x04, 0x21, 0x21, 0xBF, 0xB4, 0x03, 0x21, 0xBF, 0x20 }));
+            reader.ReadMarkerStart(); Assert.Equal(1, reader.ReadInt32()); reader.ReadMarkerEnd();
+            reader.SkipElement();
+            Assert.Equal(0, reader.ReadInt32());
         }
 
         [Fact]
@@ -100,11 +107,12 @@ namespace Tests
             writer.WriteMarkerStart();
             writer.Write(true); writer.Write(-42); writer.Write(ulong.MaxValue); writer.Write(2.5);
             writer.Write("a\"b"); writer.Write(new List<int> { 1, 2 }); writer.WriteNull();
-            writer.Write(Guid.Empty); writer.Write(new byte[] { 1, 2, 3 });
+            writer.Write(Guid.Empty); writer.Write(new byte[] { 1, 2, 3 }); writer.Write(new byte[0], 0, 0);
+            writer.Write(double.Epsilon);
             writer.Write(new DateTime(2020, 4, 12, 3, 59, 1, 345));
             writer.WriteMarkerEnd();
             writer.Flush();
-            Assert.Equal("{Y-42XffffffffffffffffR4004\"a~22b\"(2+1,+2)ZK[AQID]T20200412035901.345}", text.ToString());
+            Assert.Equal("{Y-42XffffffffffffffffR4004\"a~22b\"(2+1,+2)ZK[AQID][]R0000000000000001T20200412035901.345}", text.ToString());
         }
 
         [Fact]

@@ -591,11 +591,11 @@ namespace PELMEDEX.Ion.Serialization
                         marker.m_endPos, this.m_bytesRead));
                 }
 
-                // The skip count is the full marker size measured from its start, not the bytes
-                // still left before the end.
-                uint markerSize = (uint) (marker.m_endPos - marker.m_startPos);
-                uint skipped = this.skip_aux(markerSize);
-                if (skipped != markerSize)
+                // Only the bytes still left before the end tag are skipped; the tag and size field,
+                // and any elements already read, are behind the reader.
+                uint remaining = (uint) (marker.m_endPos - this.m_bytesRead);
+                uint skipped = this.skip_aux(remaining);
+                if (skipped != remaining)
                 {
                     throw new ReaderEofException(string.Format(
                         "End of data reached skipping to end of marker, pos={0} size={1}",

@@ -759,7 +759,7 @@ namespace PELMEDEX.Ion.Serialization
 
         public override void Write(byte[] p, int startIndex, int size)
         {
-            if (startIndex < 0 || startIndex >= p.Length)
+            if (startIndex < 0 || startIndex > p.Length)
                 throw new ArgumentOutOfRangeException("startIndex");
 
             if (size < 0 || startIndex + size > p.Length)
@@ -1136,8 +1136,10 @@ namespace PELMEDEX.Ion.Serialization
 
             public override void Close()
             {
+                // Stream.Dispose calls Close, so closing again, as a using block does after an
+                // explicit Close or after the next write finished the stream, does nothing.
                 if (m_writer == null)
-                    throw new ObjectDisposedException("Binary stream writer");
+                    return;
 
                 // Nothing has been flushed yet, so the data goes out as one plain element and not
                 // as chunks. An empty stream gives just the tag for an empty value.
@@ -1162,7 +1164,7 @@ namespace PELMEDEX.Ion.Serialization
                 }
 
                 // Clearing m_writer marks the stream as closed. Every member checks it, and
-                // FinalizeImpl uses it to avoid closing twice.
+                // Close and FinalizeImpl use it to avoid closing twice.
                 m_internalBuffer = null;
                 m_writer = null;
                 base.Close();

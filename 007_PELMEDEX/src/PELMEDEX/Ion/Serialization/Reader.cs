@@ -117,10 +117,10 @@ namespace PELMEDEX.Ion.Serialization {
         }
 
         public float ReadFloat() {
-            // Floats are stored as doubles. A value outside the float range throws instead of
-            // becoming infinity. NaN fails both comparisons, so it passes through unchanged.
+            // Floats are stored as doubles. A finite value outside the float range throws instead
+            // of becoming infinity; infinities and NaN pass through unchanged.
             double d = ReadDouble();
-            if (d < float.MinValue || d > float.MaxValue)
+            if (!double.IsInfinity(d) && (d < float.MinValue || d > float.MaxValue))
                 throw new ArgumentOutOfRangeException("Value is outside of the 'float' range");
             return (float)d;
         }

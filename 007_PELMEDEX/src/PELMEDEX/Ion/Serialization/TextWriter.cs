@@ -336,9 +336,9 @@ namespace PELMEDEX.Ion.Serialization
 
 
         /// <summary>
-        /// Writes the IEEE bit pattern as hex with trailing zeros dropped, so 1.0
-        /// (0x3ff0000000000000) becomes "R3ff" and +0.0 becomes a bare 'R'. Trailing zeros only are
-        /// dropped, so leading zero digits would need to be supplied by the reader.
+        /// Writes the IEEE bit pattern as 16 hex digits with trailing zeros dropped, so 1.0
+        /// (0x3ff0000000000000) becomes "R3ff" and +0.0 becomes a bare 'R'. Leading zeros are
+        /// kept, so the smallest denormal is "R0000000000000001".
         /// </summary>
         public override void Write(double value)
         {
@@ -353,7 +353,7 @@ namespace PELMEDEX.Ion.Serialization
 
             // Convert binary data to a value and trim away unneeded chars
             ulong val = System.BitConverter.ToUInt64(byteArray, 0);
-            string byteString = val.ToString("x").TrimEnd('0');
+            string byteString = val.ToString("x16").TrimEnd('0');
 
             write_char('R');
             if (!string.IsNullOrEmpty(byteString))
@@ -564,8 +564,7 @@ namespace PELMEDEX.Ion.Serialization
 
         public override void Write(byte[] p, int startIndex, int size)
         {
-            // An empty array fails this check even when size is 0.
-            if (startIndex < 0 || startIndex >= p.Length)
+            if (startIndex < 0 || startIndex > p.Length)
                 throw new ArgumentOutOfRangeException("startIndex");
             if (size < 0 || (startIndex + size) > p.Length)
                 throw new ArgumentOutOfRangeException("size");

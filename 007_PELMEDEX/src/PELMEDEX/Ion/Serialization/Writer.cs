@@ -200,20 +200,22 @@ namespace PELMEDEX.Ion.Serialization
 
       WriteSequenceStart();
 
-      IEnumerator<T> enumerator = enumerable.GetEnumerator();
-      if (enumerator.MoveNext())
+      using (IEnumerator<T> enumerator = enumerable.GetEnumerator())
       {
-        MethodInfo itemWriteMethodInfo = this.GetWriteMethodFor<T>();
-        object[] param = new object[1];
-
-        param[0] = enumerator.Current;
-        itemWriteMethodInfo.Invoke(this, param);
-
-        while (enumerator.MoveNext())
+        if (enumerator.MoveNext())
         {
-          WriteSequenceSeparator();
+          MethodInfo itemWriteMethodInfo = this.GetWriteMethodFor<T>();
+          object[] param = new object[1];
+
           param[0] = enumerator.Current;
           itemWriteMethodInfo.Invoke(this, param);
+
+          while (enumerator.MoveNext())
+          {
+            WriteSequenceSeparator();
+            param[0] = enumerator.Current;
+            itemWriteMethodInfo.Invoke(this, param);
+          }
         }
       }
 
@@ -233,15 +235,17 @@ namespace PELMEDEX.Ion.Serialization
 
       WriteSequenceStart();
 
-      IEnumerator<T> enumerator = enumerable.GetEnumerator();
-      if (enumerator.MoveNext())
+      using (IEnumerator<T> enumerator = enumerable.GetEnumerator())
       {
-        serializer(this, enumerator.Current);
-
-        while (enumerator.MoveNext())
+        if (enumerator.MoveNext())
         {
-          WriteSequenceSeparator();
           serializer(this, enumerator.Current);
+
+          while (enumerator.MoveNext())
+          {
+            WriteSequenceSeparator();
+            serializer(this, enumerator.Current);
+          }
         }
       }
 
