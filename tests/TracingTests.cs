@@ -78,11 +78,14 @@ namespace Tests
         public void ScopeAndExceptionAreTraced()
         {
             var tracer = new WarningTopic();
+            var boosted = new BoostedTopic();
             var lines = Traced(() =>
             {
                 using (tracer.scope(I3Trace.TraceLevel_Error, "work {0}", 7)) { }
                 using (tracer.scope()) { }
                 tracer.exception(new InvalidOperationException("broken", new ArgumentException("inner")));
+                boosted.exception(new InvalidOperationException("boosted"));
+                boosted.exception(new System.Diagnostics.StackFrame(0, true), new InvalidOperationException("framed"));
             });
             Assert.Contains("enter", lines[0]);
             Assert.EndsWith("work 7", lines[0]);
@@ -90,6 +93,8 @@ namespace Tests
             Assert.Contains("[10] error", lines[2]);
             Assert.Contains("Message=broken", string.Join("\n", lines.Skip(2)));
             Assert.Contains("Message=inner", string.Join("\n", lines.Skip(2)));
+            Assert.Contains("Message=boosted", string.Join("\n", lines.Skip(2)));
+            Assert.Contains("Message=framed", string.Join("\n", lines.Skip(2)));
         }
 
         [Fact]

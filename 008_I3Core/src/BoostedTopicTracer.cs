@@ -556,14 +556,14 @@ public abstract class BoostedTopicTracer : TopicTracer {
 
     StackFrame itf = new StackFrame(1, true);
 
-    // The format is empty and the message is the single argument, so the writer receives the
+    // The format only refers to the message, the single argument, so the writer receives the
     // message text as data rather than as a format string.
     I3Trace.wrap_error_at_level(topic_handle,
         boosted_level,
         Impl.GetTraceFunctionNameFromStackFrame(itf),
         (itf == null) ? String.Empty : itf.GetFileName(),
         (itf == null) ? 0 : itf.GetFileLineNumber(),
-        string.Empty, true /*compiledIn*/, exception_object);
+        "{0}", true /*compiledIn*/, exception_object);
   }
 
   /// <summary>
@@ -585,7 +585,7 @@ public abstract class BoostedTopicTracer : TopicTracer {
       Impl.GetTraceFunctionNameFromStackFrame(callStack),
       (callStack == null) ? String.Empty : callStack.GetFileName(),
       (callStack == null) ? 0 : callStack.GetFileLineNumber(),
-      string.Empty, true /*compiledIn*/, exception_object);
+      "{0}", true /*compiledIn*/, exception_object);
   }
 
   /// <summary>
@@ -604,10 +604,10 @@ public abstract class BoostedTopicTracer : TopicTracer {
     // expand the existing array by one element at the end
     // and place the exception message there.
     
-    Array.Resize<object>(ref data, data.Length + 1);
+    Array.Resize<object>(ref data, (data == null ? 0 : data.Length) + 1);
     
     // Array.Resize allocates a new array, so an array the caller passed explicitly is left
-    // unchanged. A null data array throws at data.Length.
+    // unchanged. A null data array is treated as empty.
     data[data.Length - 1] = Impl.GetExceptionMessage(exception);
 
     StackFrame itf = new StackFrame(1, true);
@@ -635,7 +635,7 @@ public abstract class BoostedTopicTracer : TopicTracer {
     // expand the existing array by one element at the end
     // and place the exception message there.
 
-    Array.Resize<object>(ref data, data.Length + 1);
+    Array.Resize<object>(ref data, (data == null ? 0 : data.Length) + 1);
     
     // The message takes the last slot, at the index equal to the caller's original argument count.
     data[data.Length - 1] = Impl.GetExceptionMessage(exception);

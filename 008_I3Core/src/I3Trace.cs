@@ -161,10 +161,10 @@ public class I3Trace : IDisposable {
                   if (strKey != null)
                   {
                       string value = strKey.ToString();
-                      // A StringKey is packed inline when the rule on this line holds, including
-                      // any value shorter than IMPL_REQ_SIZE_FOR_SINGLE_WRITE. Otherwise it goes
-                      // to the separate list.
-                      if ((cryptoContext != null) || (value.Length < IMPL_REQ_SIZE_FOR_SINGLE_WRITE))
+                      // A StringKey is packed inline when a crypto context was passed or the value
+                      // is shorter than IMPL_REQ_SIZE_FOR_SINGLE_WRITE. Otherwise it goes to the
+                      // separate list.
+                      if (!ReferenceEquals(cryptoContext, m_nullCryptoContext) || (value.Length < IMPL_REQ_SIZE_FOR_SINGLE_WRITE))
                       {
                           add_to_byte_array(ref bytesData, value, ref usedSize);
                       }

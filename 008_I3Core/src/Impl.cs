@@ -15,48 +15,48 @@ internal sealed class Impl
    return;
   }
 
-  // The flag is set under the lock before the native init runs, so a concurrent caller returns at
-  // once, possibly before init has finished. A failed init is never retried, because the flag
-  // stays true.
+  // The lock is held until the native init and the assembly registrations are done, and the flag
+  // is set only then, so a concurrent caller waits for them. A failed init is never retried,
+  // because the flag is set all the same.
   System.Threading.Monitor.Enter(_SyncRoot);
   try {
    // In case of race condition between checking bool flag and initializing
    if (_Initialized) {
     return;
    }
+   try {
+    i3core_managed_init();
+
+    // Subscribing before the enumeration below means assemblies loaded in between are still
+    // handled, though some may be processed twice.
+    System.AppDomain.CurrentDomain.AssemblyLoad +=
+     delegate(object s, System.AssemblyLoadEventArgs o) {
+      InitAssembly(o.LoadedAssembly);
+     };
+
+    // Both DomainUnload and ProcessExit can fire, so the native fini may be called more than once.
+    System.AppDomain.CurrentDomain.DomainUnload +=
+     delegate(object s, System.EventArgs o) {
+      PerformI3CoreCleanup();
+     };
+    System.AppDomain.CurrentDomain.ProcessExit +=
+     delegate(object s, System.EventArgs o) {
+      PerformI3CoreCleanup();
+     };
+
+    System.Reflection.Assembly[] assemblies;
+    assemblies = System.AppDomain.CurrentDomain.GetAssemblies();
+    for (int assemblyIdx = 0; (assemblyIdx != assemblies.Length); assemblyIdx = (assemblyIdx + 1)) {
+     System.Reflection.Assembly assembly = assemblies[assemblyIdx];
+
+     InitAssembly(assembly);
+    }
+   }
+   catch (System.Exception) {
+   }
    _Initialized = true;
   }
   finally { System.Threading.Monitor.Exit(_SyncRoot); }
-  try {
-   i3core_managed_init();
-
-   // Subscribing before the enumeration below means assemblies loaded in between are still
-   // handled, though some may be processed twice.
-   System.AppDomain.CurrentDomain.AssemblyLoad +=
-    delegate(object s, System.AssemblyLoadEventArgs o) {
-     InitAssembly(o.LoadedAssembly);
-    };
-
-   // Both DomainUnload and ProcessExit can fire, so the native fini may be called more than once.
-   System.AppDomain.CurrentDomain.DomainUnload +=
-    delegate(object s, System.EventArgs o) {
-     PerformI3CoreCleanup();
-    };
-   System.AppDomain.CurrentDomain.ProcessExit +=
-    delegate(object s, System.EventArgs o) {
-     PerformI3CoreCleanup();
-    };
-
-   System.Reflection.Assembly[] assemblies;
-   assemblies = System.AppDomain.CurrentDomain.GetAssemblies();
-   for (int assemblyIdx = 0; (assemblyIdx != assemblies.Length); assemblyIdx = (assemblyIdx + 1)) {
-    System.Reflection.Assembly assembly = assemblies[assemblyIdx];
-
-    InitAssembly(assembly);
-   }
-  }
-  catch (System.Exception) {
-  }
 
  }
  private static void PerformI3CoreCleanup() {

@@ -380,8 +380,8 @@ public abstract class TopicTracer
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	public void exception(Exception exception)
 	{
-		// An exception is reported at the Error level with an empty format. The message text
-		// travels only in the data array.
+		// An exception is reported at the Error level with a format that only refers to the
+		// message text, which travels in the data array.
 		Int32 traceHandle = this.get_handle();
 		if (GlobalMinimumTraceLevel.should_trace(I3Trace.TraceLevel_Error) || I3Trace.should_trace(traceHandle, I3Trace.TraceLevel_Error))
 		{
@@ -390,7 +390,7 @@ public abstract class TopicTracer
 			Object[] data = new Object[] { Impl.GetExceptionMessage(exception) };
 
 			System.Diagnostics.StackFrame callStack = new System.Diagnostics.StackFrame(1, true);
-			I3Trace.wrap_error(traceHandle, Impl.GetTraceFunctionNameFromStackFrame(callStack), callStack == null ? String.Empty : callStack.GetFileName(), callStack == null ? 0 : callStack.GetFileLineNumber(), String.Empty, true, data);
+			I3Trace.wrap_error(traceHandle, Impl.GetTraceFunctionNameFromStackFrame(callStack), callStack == null ? String.Empty : callStack.GetFileName(), callStack == null ? 0 : callStack.GetFileLineNumber(), "{0}", true, data);
 		}
 	}
 
@@ -404,7 +404,7 @@ public abstract class TopicTracer
 		{
 			Object[] data = new Object[] { Impl.GetExceptionMessage(exception) };
 
-			I3Trace.wrap_error(traceHandle, Impl.GetTraceFunctionNameFromStackFrame(callStack), callStack == null ? String.Empty : callStack.GetFileName(), callStack == null ? 0 : callStack.GetFileLineNumber(), String.Empty, true, data);
+			I3Trace.wrap_error(traceHandle, Impl.GetTraceFunctionNameFromStackFrame(callStack), callStack == null ? String.Empty : callStack.GetFileName(), callStack == null ? 0 : callStack.GetFileLineNumber(), "{0}", true, data);
 		}
 	}
 
@@ -420,8 +420,8 @@ public abstract class TopicTracer
 			// Array.Resize makes a new array, so the caller's params array is left unchanged. The
 			// exception message becomes the last argument: with two arguments passed, it lands at
 			// index 2, so the format can reference it as {2}. A null data array is treated as
-			// empty by Resize, and the message then lands at index 0.
-			Array.Resize<Object>(ref data, data.Length + 1);
+			// empty, and the message then lands at index 0.
+			Array.Resize<Object>(ref data, (data == null ? 0 : data.Length) + 1);
 			data[data.Length - 1] = Impl.GetExceptionMessage(exception);
 
 			System.Diagnostics.StackFrame callStack = new System.Diagnostics.StackFrame(1, true);
@@ -437,7 +437,7 @@ public abstract class TopicTracer
 		Int32 traceHandle = this.get_handle();
 		if (GlobalMinimumTraceLevel.should_trace(I3Trace.TraceLevel_Error) || I3Trace.should_trace(traceHandle, I3Trace.TraceLevel_Error))
 		{
-			Array.Resize<Object>(ref data, data.Length + 1);
+			Array.Resize<Object>(ref data, (data == null ? 0 : data.Length) + 1);
 			data[data.Length -1] = Impl.GetExceptionMessage(exception);
 
 			I3Trace.wrap_error(traceHandle, Impl.GetTraceFunctionNameFromStackFrame(callStack), callStack == null ? String.Empty : callStack.GetFileName(), callStack == null ? 0 : callStack.GetFileLineNumber(), format, true, data);

@@ -198,7 +198,7 @@ internal class i3trace_dotnet_tracing_interopPINVOKE {
       if (crypto != null && crypto.Obfuscated) values = values.Select(v => (object)"****").ToArray();
       string message;
       try {
-        message = string.IsNullOrEmpty(formatMsg) ? string.Join(" ", values) : string.Format(CultureInfo.InvariantCulture, formatMsg, values);
+        message = string.Format(CultureInfo.InvariantCulture, formatMsg ?? "", values);
       } catch (FormatException) {
         message = formatMsg + " " + string.Join(" ", values);
       }
