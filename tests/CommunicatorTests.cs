@@ -11,10 +11,6 @@ namespace Tests
 {
     public class CommunicatorTests
     {
-        // Connect never closes its two /api answers; the real client sends none, the stand-in does,
-        // so each Connect here keeps two connections: more than the default two are needed.
-        static CommunicatorTests() => ServicePointManager.DefaultConnectionLimit = 100;
-
         static readonly string LogFile = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\LorrenexConnect\dbglog_communicatorlib.txt";
 
         static BlockingCollection<string> Changes(CommunicatorClient client)
@@ -28,6 +24,7 @@ namespace Tests
         public void ConnectRegistersOpensTheChannelAndSubscribes()
         {
             var client = new CommunicatorClient();
+            var changes = Changes(client);
             Assert.False(client.Connect());
             Assert.False(client.bConnectionActive);
             Assert.Equal(HttpStatusCode.OK, client.responseStatusCode);
@@ -45,6 +42,25 @@ namespace Tests
                 Assert.Equal("already connected", client.responseDescription);
                 Assert.All(ucClient.Commands, command => Assert.StartsWith(session + " ", command));
                 Assert.Equal(4, ucClient.Commands.Count);
+                ucClient.Handle("presence 0 Busy");
+                Assert.Equal("busy/idle", changes.Next());
+                changes.NothingMore();
+            }
+
+            // The client restarted: the next Connect gets a new session and opens its channel.
+            var log = new BlockingCollection<string>();
+            using (var restarted = new UcClient(new string[0], log.Add))
+            {
+                Assert.True(client.Connect());
+                string session = restarted.Commands[0].Split(' ')[0];
+                while (log.Next() != "ucclient: channel open for session " + session) { }
+
+                // As the real client, it answers no command: each request times out (30 s).
+                restarted.Handle("silent");
+                client.Disconnect();
+                Assert.True(client.Connect());
+                Assert.True(client.bConnectionActive);
+                Assert.Equal(4, restarted.Commands.Count);
                 client.Disconnect();
             }
         }

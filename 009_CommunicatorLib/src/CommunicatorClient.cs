@@ -204,14 +204,17 @@ namespace CommunicatorLib
                         String strUrl;
                         strUrl = "wss://localhost.ucclient.net:5506/channel?session_id=" + this.sessionId;
 
-                        // The socket is reused across Connect calls until Disconnect sets it to
-                        // null.
-                        if (this.webSocket == null )
+                        // The socket is reused across Connect calls for the same session until
+                        // Disconnect sets it to null; a new session gets a new socket. Handlers
+                        // are added once, to the socket they were made for.
+                        if (this.webSocket == null || this.webSocket.Url.ToString() != strUrl)
+                        {
                             this.webSocket = new WebSocketSharp.WebSocket(strUrl);
-                        this.webSocket.OnOpen += new EventHandler(WebSocket_OnOpen);
-                        this.webSocket.OnMessage += new EventHandler<MessageEventArgs>(WebSocket_OnMessage);
-                        this.webSocket.OnError += new EventHandler<WebSocketSharp.ErrorEventArgs>(WebSocket_OnError);
-                        this.webSocket.OnClose += new EventHandler<CloseEventArgs>(WebSocket_OnClose);
+                            this.webSocket.OnOpen += new EventHandler(WebSocket_OnOpen);
+                            this.webSocket.OnMessage += new EventHandler<MessageEventArgs>(WebSocket_OnMessage);
+                            this.webSocket.OnError += new EventHandler<WebSocketSharp.ErrorEventArgs>(WebSocket_OnError);
+                            this.webSocket.OnClose += new EventHandler<CloseEventArgs>(WebSocket_OnClose);
+                        }
 
                         // The channel is opened before the subscription and presence requests, so
                         // the notifications they trigger have a channel to arrive on.
@@ -222,7 +225,8 @@ namespace CommunicatorLib
                     try
                     {
                         // Each of the two requests below can block for its 30000 ms timeout, so
-                        // this part of Connect can take about 60 s in total.
+                        // this part of Connect can take about 60 s in total. A timeout is the
+                        // client's usual reply and does not fail the connect.
                         req = WebRequest.Create(communicatorClientApiUrl + @"?session_id=" + this.sessionId + @"&cmd=SubscribeEvents&events=PresenceChanges,Calls");
                         if (req == null)
                         {
@@ -238,7 +242,13 @@ namespace CommunicatorLib
                         req.Timeout = 30000; // Although I expect a response to this requests
                                              // the server does not send a response so the
                                              //connection will just have to timeout.
-                        req.GetResponse();
+                        try
+                        {
+                            req.GetResponse().Close();
+                        }
+                        catch (WebException timeout) when (timeout.Status == WebExceptionStatus.Timeout)
+                        {
+                        }
 
                         // request a responses to this command from the server from start-up
                         req = WebRequest.Create(communicatorClientApiUrl + @"?session_id=" + this.sessionId + @"&cmd=RequestContactPresence&id=0");
@@ -257,12 +267,19 @@ namespace CommunicatorLib
                                              // the server does not send a response so the
                                              //connection will just have to timeout.
 
-                        req.GetResponse();
+                        try
+                        {
+                            req.GetResponse().Close();
+                        }
+                        catch (WebException timeout) when (timeout.Status == WebExceptionStatus.Timeout)
+                        {
+                        }
                     }
                     catch (Exception e)
                     {
                         // Any failure here leaves bConnectionActive unchanged, even if the
                         // websocket is already open.
+                        WriteToLog("Subscription failed: " + e.Message);
                         returnValue = false;
                     }
                 }

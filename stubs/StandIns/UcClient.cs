@@ -3,7 +3,8 @@
 // .ci/setup makes for the host name it names. Started as "ucclient [PFX]":
 //   POST /connect   answers a session id; a registration whose uuid already holds an open channel
 //                   answers an error described "already connected"
-//   GET  /api       answers every command at once (the real client does not answer)
+//   GET  /api       answers every command at once, or, after "silent" is typed, never, as the
+//                   real client does
 //   /channel?session_id=…   the notification channel
 // Typed on its console, pushed into the open channels:
 //   presence ID STATUS  |  newcall DIRECTION  |  callstate DIRECTION STATE  |  signedout  |  raw TEXT
@@ -60,6 +61,8 @@ namespace StandIns
 
         // The commands that reached /api, in order, each as "SESSION_ID COMMAND".
         public readonly List<string> Commands = new List<string>();
+        private bool silent;
+        private readonly System.Threading.ManualResetEvent stopped = new System.Threading.ManualResetEvent(false);
 
         public UcClient(string[] args, Action<string> output)
         {
@@ -94,7 +97,10 @@ namespace StandIns
             else if (e.Request.HttpMethod == "GET" && path == "/api")
             {
                 lock (Commands) Commands.Add(e.Request.QueryString["session_id"] + " " + e.Request.QueryString["cmd"]);
-                Http.Answer(e.Response, 200, "{}");
+                if (silent)
+                    stopped.WaitOne();
+                else
+                    Http.Answer(e.Response, 200, "{}");
             }
             else
             {
@@ -111,6 +117,12 @@ namespace StandIns
         {
             string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             string data;
+            if (line == "silent")
+            {
+                silent = true;
+                output("ucclient: /api commands go unanswered");
+                return;
+            }
             if (words.Length == 3 && words[0] == "presence")
                 data = Notification("presence", new { id = words[1], PresenceStatus = words[2] });
             else if (words.Length == 2 && words[0] == "newcall")
@@ -134,6 +146,7 @@ namespace StandIns
 
         public void Dispose()
         {
+            stopped.Set();
             server.Stop();
         }
     }
