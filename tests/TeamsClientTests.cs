@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using Microsoft.Office.Uc;
 using Microsoft.Win32;
 using TeamsClientLib;
 using Xunit;
@@ -76,6 +78,43 @@ namespace Tests
             client.DoTriggerPresenceChange();
             Assert.Equal("Away", raised.presenceActivity);
             Assert.Equal("Unknown", raised.presenceAvailability);
+        }
+
+        // The signed-in user's contact as the client hands it over, with the types its events list.
+        sealed class Me : Contact, ContactInformationChangedEventData
+        {
+            public object Availability, Activity;
+            public ContactInformationType[] ChangedContactInformation { get; set; }
+            public object GetContactInformation(ContactInformationType type) =>
+                type == ContactInformationType.ucPresenceAvailability ? Availability : type == ContactInformationType.ucPresenceActivity ? Activity : "";
+            public event ContactInformationChangedEventHandler OnContactInformationChanged { add { } remove { } }
+        }
+
+        [Fact]
+        public void ContactChangesUpdateWhatChangedAndKeepTheRest()
+        {
+            var client = new TeamsClient();
+            var me = new Me { Availability = ContactAvailability.Busy, Activity = "In a call" };
+            typeof(TeamsClient).GetField("contactMe", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(client, me);
+            MethodInfo changed = typeof(TeamsClient).GetMethod("contactMe_ContactInformationChanged", BindingFlags.NonPublic | BindingFlags.Instance);
+            PresenceStatus raised = null;
+            client.OnPresenceChange += (sender, e) => raised = e.presenceStatus;
+            Action<ContactInformationType[]> change = types => { me.ChangedContactInformation = types; changed.Invoke(client, new object[] { me, me }); };
+
+            change(new[] { ContactInformationType.ucPresenceAvailability, ContactInformationType.ucPresenceActivity });
+            Assert.Equal((int)ContactAvailability.Busy, raised.nPresenceAvailability);
+            Assert.Equal("Busy", raised.presenceAvailability);
+            Assert.Equal("In a call", raised.presenceActivity);
+
+            me.Activity = "Lunch";
+            change(new[] { ContactInformationType.ucPresenceActivity });
+            Assert.Equal("Busy", raised.presenceAvailability);
+            Assert.Equal("Lunch", raised.presenceActivity);
+
+            me.Availability = ContactAvailability.Away;
+            change(new[] { ContactInformationType.ucPresenceAvailability });
+            Assert.Equal("Away", raised.presenceAvailability);
+            Assert.Equal("Lunch", raised.presenceActivity);
         }
 
         [Fact]

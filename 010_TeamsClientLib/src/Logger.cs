@@ -21,10 +21,10 @@ namespace TeamsClientLib
         #endregion
         #region Public Methods
         /// <summary>
-        /// Starts signalled so the first writer does not block. WaitOne followed by Reset is not
-        /// atomic, so two threads can both pass before either resets.
+        /// Starts signalled so the first writer does not block. WaitOne lets one writer through
+        /// and resets it at once, so two threads never append together.
         /// </summary>
-        internal static EventWaitHandle LogLock = new EventWaitHandle(true, EventResetMode.ManualReset);
+        internal static EventWaitHandle LogLock = new EventWaitHandle(true, EventResetMode.AutoReset);
         /// <summary>
         /// Initializes the logging.
         /// </summary>

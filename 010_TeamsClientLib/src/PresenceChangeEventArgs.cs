@@ -15,9 +15,9 @@ namespace TeamsClientLib
         /// <param name="presenceStatus">The presence state.</param>
         public PresenceChangeEventArgs(PresenceStatus presenceStatus)
         {
-            // Copies the two strings into a private instance so listeners get a snapshot that
-            // later updates to the shared status object do not change. nPresenceAvailability is
-            // not copied and stays 0.
+            // Copies the status into a private instance so listeners get a snapshot that later
+            // updates to the shared status object do not change.
+            _presenceStatus.nPresenceAvailability = presenceStatus.nPresenceAvailability;
             _presenceStatus.presenceActivity = presenceStatus.presenceActivity;
             _presenceStatus.presenceAvailability = presenceStatus.presenceAvailability;
         }

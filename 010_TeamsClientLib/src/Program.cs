@@ -70,6 +70,8 @@ namespace TeamsClientLib
             catch (Exception ex)
             {
                 connected = false;
+                // A failed connect leaves no integration object, so the next call tries again.
+                _officeIntegration = null;
                 LogMessage(string.Format("Exception {0}", ex));
                 // The inner exception is dropped, so callers see only the message text; the full
                 // exception is in the log when debug is on.
@@ -167,6 +169,7 @@ namespace TeamsClientLib
                 catch (System.Runtime.InteropServices.COMException ex)
                 {
                     LogMessage(string.Format("Exception {0}", ex));
+                    throw;
                 }
             }
             LogMessage("CreateOfficeIntegration(), end");
@@ -280,8 +283,8 @@ namespace TeamsClientLib
 
             try
             {
-                // Only types listed as changed are re-read; the others keep their defaults, so an
-                // activity-only change leaves availability None.
+                // Only types listed as changed are re-read; the others keep their defaults, and the
+                // texts of those that did not change are kept.
                 foreach (ContactInformationType informationType in informationTypes)
                 {
                     if (informationType == ContactInformationType.ucPresenceAvailability)
@@ -338,10 +341,9 @@ namespace TeamsClientLib
                 {
                     _currentPresenceStatus.presenceAvailability = "Busy";
                 }
-                else if ((myAvailability == ContactAvailability.Invalid) || (myAvailability == ContactAvailability.None) || (myAvailability == ContactAvailability.Offline))
+                else if (presenceAvailabilityChanged && ((myAvailability == ContactAvailability.Invalid) || (myAvailability == ContactAvailability.None) || (myAvailability == ContactAvailability.Offline)))
                 {
-                    // Availability None maps to Unknown, so an event without an availability
-                    // change overwrites the previous availability text.
+                    // An availability that did not change stays None here and keeps its text.
                     _currentPresenceStatus.presenceAvailability = "Unknown";
                 }
 
@@ -352,7 +354,10 @@ namespace TeamsClientLib
                     _currentPresenceStatus.presenceAvailability = "Presenting";
                 }
 
-                _currentPresenceStatus.presenceActivity = myPresenceActivity;
+                if (presenceActivityChanged)
+                {
+                    _currentPresenceStatus.presenceActivity = myPresenceActivity;
+                }
 
                 // Null or empty activity text is normalised so listeners never receive an empty
                 // activity.
