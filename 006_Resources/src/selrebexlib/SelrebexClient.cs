@@ -307,9 +307,8 @@ namespace selrebexlib
                 }
                 else if (data.GetType() == typeof(NotificationData<OutOfOffice>))
                 {
-                    // Throws if Active has no value; the surrounding catch then drops the
-                    // notification with no event raised.
-                    if (((NotificationData<OutOfOffice>)data).EventBody.Active.Value)
+                    // A notification without an active value counts as out of office being off.
+                    if (((NotificationData<OutOfOffice>)data).EventBody.Active == true)
                     {
                         string userStatus = StringResources.OfflinePresence();
                         RaisePresenceEvent(userStatus);
