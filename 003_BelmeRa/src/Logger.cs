@@ -62,8 +62,6 @@ namespace BelmeRa
             {
                 _waitHandle.WaitOne();
 
-                _waitHandle.Reset();
-
                 // Runs again on every write so that a log file or folder deleted at run time is
                 // recreated.
                 InitLogging(false);

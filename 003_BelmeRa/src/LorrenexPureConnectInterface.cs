@@ -828,8 +828,6 @@ namespace BelmeRa
             // One status at a time: the wait itself resets the gate.
             writeGate.WaitOne();
 
-            writeGate.Reset();
-
             string sOOOStatus = sOutlookMessage;
 
             // An empty message skips the send but still sets the gate again below.

@@ -71,7 +71,6 @@ namespace TeamsClientLib
                 // Set runs after the try block, so the gate reopens even when the write throws;
                 // logging failures are swallowed and never reach the caller.
                 LogLock.WaitOne();
-                LogLock.Reset();
                 // Re-run on every write so a deleted log folder or file is recreated instead of
                 // failing the append.
                 InitLogging(false);
