@@ -26,9 +26,7 @@ namespace ecauth
         {
             // The mutex name comes from the executable file name, so a renamed copy counts as a
             // different instance.
-            string strLoc = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            FileSystemInfo fileInfo = new FileInfo(strLoc);
-            string sProcessName = fileInfo.Name;
+            string sProcessName = new FileInfo(Assembly.GetExecutingAssembly().Location).Name;
 
             bool bIsNew;
             // The Global prefix makes the mutex visible across sessions, so only one copy runs per
