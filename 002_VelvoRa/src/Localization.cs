@@ -78,15 +78,15 @@ namespace VelvoRa
         public static string GetLocalizedString(string inputString)
         {
             string localizedString = "";
-            string laguage = Thread.CurrentThread.CurrentUICulture.Name;
+            string language = Thread.CurrentThread.CurrentUICulture.Name;
 
             // Only the exact culture names match. For example, "fr-CA" or "en-GB" fall through to
             // the English table.
-            if (laguage == "en-US")
+            if (language == "en-US")
             {
                 localizedString = GetResxValueByName(strings_en_us.ResourceManager, inputString);
             }
-            else if (laguage == "fr-FR")
+            else if (language == "fr-FR")
             {
                 localizedString = GetResxValueByName(strings_fr_fr.ResourceManager, inputString);
             }
