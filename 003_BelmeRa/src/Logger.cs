@@ -7,7 +7,7 @@ namespace BelmeRa
 {
     public class Logger
     {
-        static string sTemporaryPath = String.Empty;
+        static string sAppDataPath = String.Empty;
 
         static string sLogFilePath = String.Empty;
 
@@ -25,9 +25,9 @@ namespace BelmeRa
         /// </summary>
         public static void InitLogging(bool bDeleteExistingLogFile)
         {
-            sTemporaryPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+            sAppDataPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
 
-            sLogFilePath = sTemporaryPath + @"\PureConnectAddIn\";
+            sLogFilePath = sAppDataPath + @"\PureConnectAddIn\";
 
             try
             {

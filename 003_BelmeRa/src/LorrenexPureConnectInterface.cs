@@ -202,7 +202,7 @@ namespace BelmeRa
         /// Set while an incoming call is ringing. It stops presence-change events from overwriting
         /// the "On Call" status until the alert is removed.
         /// </summary>
-        private bool bJustCalledOut;
+        private bool bCallRinging;
 
         private BelmeRaForm _theForm;
 
@@ -314,7 +314,7 @@ namespace BelmeRa
         /// Nothing is sent when there is no pipe. Write errors are only logged, so callers never
         /// see a failure.
         /// </summary>
-        private void SendString(string debugMessage)
+        private void SendString(string message)
         {
             LogThis("Starting sending data");
 
@@ -322,7 +322,7 @@ namespace BelmeRa
             {
                 if (ThePipe != null)
                 {
-                    ThePipe.WriteString(debugMessage);
+                    ThePipe.WriteString(message);
                 }
             }
             catch(Exception ex) 
@@ -386,9 +386,9 @@ namespace BelmeRa
                     }
                 }
             }
-            catch (Exception exeptionThrown2)
+            catch (Exception ex)
             {
-                LogThis("Exception analyzing command: " + exeptionThrown2.Message);
+                LogThis("Exception analyzing command: " + ex.Message);
             }
 
             LogThis("Ending command analysis");
@@ -614,7 +614,7 @@ namespace BelmeRa
 
                 if (userStatus.LoggedIn == true)
                 {
-                    if (!bJustCalledOut)
+                    if (!bCallRinging)
                     {
                         if (!String.IsNullOrEmpty(statusMessageDetails.MessageText))
                         {
@@ -657,13 +657,11 @@ namespace BelmeRa
                 {
                     LogThis(iad.ToString());
 
-                    string sDetails = iad.ToString();
-
                     if (iad.AlertAction == InteractionAlertAction.Ringing)
                     {
                         // Blocks presence updates until AlertRemoved, so "On Call" stays shown
                         // while the call is ringing.
-                        bJustCalledOut = true;
+                        bCallRinging = true;
 
                         LogThis("Ringing interaction - out of office check w/outlook");
 
@@ -677,7 +675,7 @@ namespace BelmeRa
                     {
                         // On removal, the current presence is read again so that the light leaves
                         // "On Call". This mirrors GetCurrentPresence.
-                        bJustCalledOut = false;
+                        bCallRinging = false;
 
                         LogThis("Removed alert from interaction - check out of office w/outlook");
 
