@@ -18,7 +18,7 @@ namespace FlowAppWrapper
             // Only a + or ; followed by a letter starts a name, and the lookahead keeps the letter
             // in the name: "+debug" splits into "" and "debug". Anything else is treated as a
             // value.
-            Regex Spliter = new Regex(@"^[+;](?=[A-Za-z]{1,})",
+            Regex Splitter = new Regex(@"^[+;](?=[A-Za-z]{1,})",
                 RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
             // Strips one optional leading and one optional trailing quote, so 'abc' and "abc" both
@@ -38,7 +38,7 @@ namespace FlowAppWrapper
                 // a path-, the string is split so that we can examine a new parameter.
                 // The rest of the code looks for different variants of the same 
                 // key/value mapping.
-                Parts = Spliter.Split(txt, 3);
+                Parts = Splitter.Split(txt, 3);
 
                 switch (Parts.Length)
                 {

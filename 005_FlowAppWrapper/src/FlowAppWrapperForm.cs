@@ -36,7 +36,7 @@ namespace FlowAppWrapper
         
         static String gStrUserPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         static String gStrLoggingDir = gStrUserPath + @"\Lorrenex_DEBUG";
-        static String gStrLogDirectory = gStrLoggingDir;
+        static String gStrLogFile = gStrLoggingDir;
 
         /// <summary>
         /// Logging is off unless this is true. Every log call returns at once otherwise.
@@ -67,20 +67,20 @@ namespace FlowAppWrapper
                     Directory.CreateDirectory(gStrLoggingDir);
                 }
 
-                // From here on this field holds the full path of the log file, not the folder.
-                gStrLogDirectory = gStrLoggingDir + @"\FlowAppWrapper_LOG.txt";
+                // The field starts out as the folder; from here on it holds the log file's full path.
+                gStrLogFile = gStrLoggingDir + @"\FlowAppWrapper_LOG.txt";
 
-                if (bDeleteIfExists && File.Exists(gStrLogDirectory))
+                if (bDeleteIfExists && File.Exists(gStrLogFile))
                 {
-                    File.Delete(gStrLogDirectory);
+                    File.Delete(gStrLogFile);
                 }
 
-                if( !File.Exists(gStrLogDirectory) )
+                if( !File.Exists(gStrLogFile) )
                 {
-                    File.Create(gStrLogDirectory).Close();
+                    File.Create(gStrLogFile).Close();
 
-                    File.AppendAllText(gStrLogDirectory, "LOG Started");
-                    File.AppendAllText(gStrLogDirectory, Environment.NewLine);
+                    File.AppendAllText(gStrLogFile, "LOG Started");
+                    File.AppendAllText(gStrLogFile, Environment.NewLine);
                 }
             }
             catch( Exception )
@@ -103,9 +103,9 @@ namespace FlowAppWrapper
             
                 // The invariant culture keeps the timestamp format the same whatever the user's
                 // locale.
-                File.AppendAllText( gStrLogDirectory, DateTime.Now.ToString( "G", DateTimeFormatInfo.InvariantInfo ) + " " );
-                File.AppendAllText( gStrLogDirectory, s );
-                File.AppendAllText( gStrLogDirectory, Environment.NewLine );
+                File.AppendAllText( gStrLogFile, DateTime.Now.ToString( "G", DateTimeFormatInfo.InvariantInfo ) + " " );
+                File.AppendAllText( gStrLogFile, s );
+                File.AppendAllText( gStrLogFile, Environment.NewLine );
             }
             catch( Exception )
             {
@@ -268,15 +268,12 @@ namespace FlowAppWrapper
             // Registration order is also the order in which trackers are started, stopped and
             // upgraded.
             gWindowsActivityTracker = new WindowsActivityTracker.Daemon();
-            ITracker windowsActivityTrackerBase = gWindowsActivityTracker;
-            TrackerManager.GetInstance().Register(windowsActivityTrackerBase);
+            TrackerManager.GetInstance().Register(gWindowsActivityTracker);
 
-            ITracker userActivityTracker = new UserInputTracker.Daemon();
-            TrackerManager.GetInstance().Register(userActivityTracker);
+            TrackerManager.GetInstance().Register(new UserInputTracker.Daemon());
 
             gFlowTracker = new FlowTracker.Daemon();
-            ITracker flowTrackerBase = gFlowTracker;
-            TrackerManager.GetInstance().Register(flowTrackerBase);
+            TrackerManager.GetInstance().Register(gFlowTracker);
 
             gFlowHandler = FlowLight.Handler.GetInstance();
             // Receives the manager's own list, so it also sees trackers registered later.

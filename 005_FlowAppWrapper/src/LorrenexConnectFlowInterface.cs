@@ -127,8 +127,7 @@ namespace FlowAppWrapper
 
             try
             {
-                String d = ClientPipe.SkypeWindowFound;
-                WriteStringToPipe(d);
+                WriteStringToPipe(ClientPipe.SkypeWindowFound);
             }
             catch( Exception e )
             {
@@ -142,14 +141,12 @@ namespace FlowAppWrapper
         {
             FlowAppWrapperForm.LogMessage("LorrenexConnectFlowInterface::TransmitPresenceStatusChangeInformation()");
 
-            String d = ClientPipe.CreateStatusMessageString(status, source);
-
-            WriteStringToPipe(d);
+            WriteStringToPipe(ClientPipe.CreateStatusMessageString(status, source));
 
             FlowAppWrapperForm.LogMessage("LorrenexConnectFlowInterface::TransmitPresenceStatusChangeInformation() done");
         }
 
-        private void WriteStringToPipe(String p)
+        private void WriteStringToPipe(String message)
         {
             FlowAppWrapperForm.LogMessage("LorrenexConnectFlowInterface::WriteStringToPipe()");
 
@@ -159,7 +156,7 @@ namespace FlowAppWrapper
                 // error.
                 if (gClientPipe != null)
                 {
-                    gClientPipe.WriteString(p);
+                    gClientPipe.WriteString(message);
                 }
             }
             catch( Exception e )
@@ -212,8 +209,7 @@ namespace FlowAppWrapper
 
                     // gFlowHandler is set only in StartFlowApp. A settings message that arrives
                     // earlier throws here and is logged.
-                    var fh = gForm.gFlowHandler;
-                    fh.SkypeForBusinessEnabled = bSkypeForBusinessEnabled;
+                    gForm.gFlowHandler.SkypeForBusinessEnabled = bSkypeForBusinessEnabled;
                     gForm.gFlowTracker.SetSetting_Application_Blacklist(strApplicationBlacklist);
                 }
                 else if (receivedStringData.Contains(ClientPipe.StopRequest))
