@@ -10,7 +10,6 @@ namespace PureCloudPlatform.Client.V2.Model
     public class UserMe
     {
         public string Id { get; set; }
-        public string Username { get; set; }
         public string Name { get; set; }
     }
 

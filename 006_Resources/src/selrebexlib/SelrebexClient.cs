@@ -163,7 +163,6 @@ namespace selrebexlib
 
                 var result = userApi.GetUsersMe(null, null);
 
-                var username = result.Username;
                 userDisplayName = result.Name;
 
                 notificationHandler = new NotificationHandler();
@@ -253,8 +252,6 @@ namespace selrebexlib
                     // REST round trip per event.
                     var result = usersApi.GetUsersMe();
                     string userId = result.Id;
-
-                    string userStatus = "";
                     for (int i = 0; i < callConversation.EventBody.Participants.Count; i++)
                     {
 
@@ -270,20 +267,17 @@ namespace selrebexlib
 
                                     if (callConversation.EventBody.Participants[i].State == CallMediaParticipant.StateEnum.Alerting)
                                     {
-                                        userStatus = StringResources.BusyPresence();
-                                        RaisePresenceEvent(userStatus);
+                                        RaisePresenceEvent(StringResources.BusyPresence());
                                     }
                                     else if (callConversation.EventBody.Participants[i].State == CallMediaParticipant.StateEnum.Connected)
                                     {
-                                        userStatus = StringResources.OnCallPresence();
-                                        RaisePresenceEvent(userStatus);
+                                        RaisePresenceEvent(StringResources.OnCallPresence());
                                     }
                                     else if (callConversation.EventBody.Participants[i].State == CallMediaParticipant.StateEnum.Disconnected || callConversation.EventBody.Participants[i].State == CallMediaParticipant.StateEnum.Terminated)
                                     {
                                         // When a call ends the presence is read back from the
                                         // server instead of being derived from the event.
-                                        userStatus = GetCurrentUserPresence();
-                                        RaisePresenceEvent(userStatus);
+                                        RaisePresenceEvent(GetCurrentUserPresence());
                                     }
                                 }
                                 else if (callConversation.EventBody.Participants[i].Direction == CallMediaParticipant.DirectionEnum.Outbound)
@@ -292,13 +286,11 @@ namespace selrebexlib
                                     // only reports presence once connected or ended.
                                     if (callConversation.EventBody.Participants[i].State == CallMediaParticipant.StateEnum.Connected)
                                     {
-                                        userStatus = StringResources.OnCallPresence();
-                                        RaisePresenceEvent(userStatus);
+                                        RaisePresenceEvent(StringResources.OnCallPresence());
                                     }
                                     else if (callConversation.EventBody.Participants[i].State == CallMediaParticipant.StateEnum.Disconnected || callConversation.EventBody.Participants[i].State == CallMediaParticipant.StateEnum.Terminated)
                                     {
-                                        userStatus = GetCurrentUserPresence();
-                                        RaisePresenceEvent(userStatus);
+                                        RaisePresenceEvent(GetCurrentUserPresence());
                                     }
                                 }
                             }
@@ -310,18 +302,15 @@ namespace selrebexlib
                     // A notification without an active value counts as out of office being off.
                     if (((NotificationData<OutOfOffice>)data).EventBody.Active == true)
                     {
-                        string userStatus = StringResources.OfflinePresence();
-                        RaisePresenceEvent(userStatus);
+                        RaisePresenceEvent(StringResources.OfflinePresence());
                     }
                     else
                     {
-                        string userStatus = GetCurrentUserPresence();
-                        RaisePresenceEvent(userStatus);
+                        RaisePresenceEvent(GetCurrentUserPresence());
                     }
                 }
                 else if (data.GetType() == typeof(NotificationData<UserRoutingStatusRoutingStatus>))
                 {
-                    NotificationData<UserRoutingStatusRoutingStatus> x = ((NotificationData<UserRoutingStatusRoutingStatus>)data);
                 }
             }
             catch (Exception)
@@ -375,17 +364,15 @@ namespace selrebexlib
         {
             try
             {
-                var userPres = this.presence.currentPresence;
-
-                var Api = new UsersApi();
-                var result = Api.GetUsersMe();
+                var usersApi = new UsersApi();
+                var result = usersApi.GetUsersMe();
 
                 string userId = result.Id;
 
-                var ApiInstance = new PresenceApi();
+                var presenceApi = new PresenceApi();
                 // Presence is read for a fixed source id, so values set through other sources are
                 // not what this returns.
-                var userPresence = ApiInstance.GetUserPresence(userId, StringResources.PresenceSourceId());
+                var userPresence = presenceApi.GetUserPresence(userId, StringResources.PresenceSourceId());
 
                 return userPresence.PresenceDefinition.SystemPresence;
             }
