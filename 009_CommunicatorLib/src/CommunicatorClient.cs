@@ -170,7 +170,7 @@ namespace CommunicatorLib
 
                 // Response is null when no HTTP response arrived, such as a refused connection.
                 // The status fields then keep their previous values.
-                if (((HttpWebResponse)webException.Response) != null)
+                if (webException.Response != null)
                 {
                     this.responseStatusCode = ((HttpWebResponse)webException.Response).StatusCode;
                     this.responseDescription = ((HttpWebResponse)webException.Response).StatusDescription;
@@ -364,14 +364,14 @@ CompletedConnect:
 
                         dataObject = JObject.Parse(dataObject["parameters"].ToString());
 
-                        var _userPresenceStatus = dataObject["PresenceStatus"].ToString();
-                        var _userPresenceId = dataObject["id"].ToString();
+                        var userPresenceStatus = dataObject["PresenceStatus"].ToString();
+                        var userPresenceId = dataObject["id"].ToString();
 
                         // Only the user's own presence (id "0") is applied. The status is stored
                         // lowercased.
-                        if (!String.IsNullOrEmpty(_userPresenceStatus) && _userPresenceId == "0")
+                        if (!String.IsNullOrEmpty(userPresenceStatus) && userPresenceId == "0")
                         {
-                            this.presenceCallStatus.presenceStatus = _userPresenceStatus.ToLower();
+                            this.presenceCallStatus.presenceStatus = userPresenceStatus.ToLower();
                             WriteToLog("presenceStatus: " + this.presenceCallStatus.presenceStatus);
                             WriteToLog("callStatus: " + this.presenceCallStatus.callStatus);
                             WriteToLog("Rasing presence event to Lorrenex Connect");
@@ -460,7 +460,7 @@ CompletedConnect:
             WriteToLog("WebSocket_OnClose Exit");
         }
 
-        private bool bloggingEnabled = false;
+        private bool bLoggingEnabled = false;
         private string strUserAppDir = "";
         private string strUserLorrenexConnectDir = "";
         private string strLogFile = "";
@@ -471,13 +471,13 @@ CompletedConnect:
         /// </summary>
         public void InitLogging()
         {
-            this.bloggingEnabled = true;
+            this.bLoggingEnabled = true;
             InitLogging(false);
         }
 
         private void InitLogging(bool bDeleteExistingLogFile)
         {
-            if (!this.bloggingEnabled)
+            if (!this.bLoggingEnabled)
                 return;
 
             strUserAppDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
@@ -522,7 +522,7 @@ CompletedConnect:
         /// </summary>
         private void WriteToLog(string logText)
         {
-            if (!this.bloggingEnabled)
+            if (!this.bLoggingEnabled)
                 return;
 
             // catch all exceptions
