@@ -15,7 +15,7 @@ namespace TeamsClientLib
         /// Paths stay empty until InitLogging runs; WriteToLog calls it first, so a path is always
         /// set before a write.
         /// </summary>
-        private static string localAppDataFolder = string.Empty;
+        private static string appDataFolder = string.Empty;
         private static string logFolder = string.Empty;
         private static string logFile = string.Empty;
         #endregion
@@ -31,8 +31,8 @@ namespace TeamsClientLib
         public static void InitLogging(bool bDeleteExistingLogFile)
         {
             // Roaming AppData, so the log lives under the current user's profile, not the machine.
-            localAppDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            logFolder = localAppDataFolder + "\\TeamsPresence\\Logs";
+            appDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            logFolder = appDataFolder + "\\TeamsPresence\\Logs";
             try
             {
                 if (!Directory.Exists(logFolder))

@@ -259,8 +259,7 @@ namespace TeamsClientLib
             LogMessage("contactMe_ContactInformationChanged(), start");
             try
             {
-                ContactInformationType[] informationTypes = e.ChangedContactInformation;
-                RefreshPresence(informationTypes);
+                RefreshPresence(e.ChangedContactInformation);
             }
             catch (Exception ex)
             {
