@@ -51,13 +51,13 @@ public abstract class BoostedTopicTracer : TopicTracer {
 
     // Frame 1 is the method that called this one, and true requests file and line information.
     // Without debug symbols the file name may be null and the line 0.
-    StackFrame itf = new StackFrame(1, true);
+    StackFrame callStack = new StackFrame(1, true);
 
     I3Trace.wrap_note_at_level(topic_handle,
         boosted_level,
-        Impl.GetTraceFunctionNameFromStackFrame(itf),
-        (itf == null) ? String.Empty : itf.GetFileName(),
-        (itf == null) ? 0 : itf.GetFileLineNumber(),
+        Impl.GetTraceFunctionNameFromStackFrame(callStack),
+        (callStack == null) ? String.Empty : callStack.GetFileName(),
+        (callStack == null) ? 0 : callStack.GetFileLineNumber(),
         format, true /*compiledIn*/, data);
   }
 
@@ -96,14 +96,14 @@ public abstract class BoostedTopicTracer : TopicTracer {
         !I3Trace.should_trace(topic_handle, boosted_level))
       return;
 
-    StackFrame itf = new StackFrame(1, true);
+    StackFrame callStack = new StackFrame(1, true);
 
     // Critical errors go through the error writer; only the level differs from error().
     I3Trace.wrap_error_at_level(topic_handle,
         boosted_level,
-        Impl.GetTraceFunctionNameFromStackFrame(itf),
-        (itf == null) ? String.Empty : itf.GetFileName(),
-        (itf == null) ? 0 : itf.GetFileLineNumber(),
+        Impl.GetTraceFunctionNameFromStackFrame(callStack),
+        (callStack == null) ? String.Empty : callStack.GetFileName(),
+        (callStack == null) ? 0 : callStack.GetFileLineNumber(),
         format, true /*compiledIn*/, data);
   }
 
@@ -138,13 +138,13 @@ public abstract class BoostedTopicTracer : TopicTracer {
         !I3Trace.should_trace(topic_handle, boosted_level))
       return;
 
-    StackFrame itf = new StackFrame(1, true);
+    StackFrame callStack = new StackFrame(1, true);
 
     I3Trace.wrap_error_at_level(topic_handle,
         boosted_level,
-        Impl.GetTraceFunctionNameFromStackFrame(itf),
-        (itf == null) ? String.Empty : itf.GetFileName(),
-        (itf == null) ? 0 : itf.GetFileLineNumber(),
+        Impl.GetTraceFunctionNameFromStackFrame(callStack),
+        (callStack == null) ? String.Empty : callStack.GetFileName(),
+        (callStack == null) ? 0 : callStack.GetFileLineNumber(),
         format, true /*compiledIn*/, data);
   }
 
@@ -180,13 +180,13 @@ public abstract class BoostedTopicTracer : TopicTracer {
         !I3Trace.should_trace(topic_handle, boosted_level))
       return;
 
-    StackFrame itf = new StackFrame(1, true);
+    StackFrame callStack = new StackFrame(1, true);
 
     I3Trace.wrap_error_at_level(topic_handle,
         boosted_level,
-        Impl.GetTraceFunctionNameFromStackFrame(itf),
-        (itf == null) ? String.Empty : itf.GetFileName(),
-        (itf == null) ? 0 : itf.GetFileLineNumber(),
+        Impl.GetTraceFunctionNameFromStackFrame(callStack),
+        (callStack == null) ? String.Empty : callStack.GetFileName(),
+        (callStack == null) ? 0 : callStack.GetFileLineNumber(),
         format, true /*compiledIn*/, data);
   }
 
@@ -221,13 +221,13 @@ public abstract class BoostedTopicTracer : TopicTracer {
         !I3Trace.should_trace(topic_handle, boosted_level))
       return;
 
-    StackFrame itf = new StackFrame(1, true);
+    StackFrame callStack = new StackFrame(1, true);
 
     I3Trace.wrap_assert_at_level(topic_handle,
         boosted_level,
-        Impl.GetTraceFunctionNameFromStackFrame(itf),
-        (itf == null) ? String.Empty : itf.GetFileName(),
-        (itf == null) ? 0 : itf.GetFileLineNumber(),
+        Impl.GetTraceFunctionNameFromStackFrame(callStack),
+        (callStack == null) ? String.Empty : callStack.GetFileName(),
+        (callStack == null) ? 0 : callStack.GetFileLineNumber(),
         format, true /*compiledIn*/, data);
   }
 
@@ -262,13 +262,13 @@ public abstract class BoostedTopicTracer : TopicTracer {
         !I3Trace.should_trace(topic_handle, boosted_level))
       return;
 
-    StackFrame itf = new StackFrame(1, true);
+    StackFrame callStack = new StackFrame(1, true);
 
     I3Trace.wrap_assert_at_level(topic_handle,
         boosted_level,
-        Impl.GetTraceFunctionNameFromStackFrame(itf),
-        (itf == null) ? String.Empty : itf.GetFileName(),
-        (itf == null) ? 0 : itf.GetFileLineNumber(),
+        Impl.GetTraceFunctionNameFromStackFrame(callStack),
+        (callStack == null) ? String.Empty : callStack.GetFileName(),
+        (callStack == null) ? 0 : callStack.GetFileLineNumber(),
         format, true /*compiledIn*/, data);
   }
 
@@ -303,13 +303,13 @@ public abstract class BoostedTopicTracer : TopicTracer {
         !I3Trace.should_trace(topic_handle, boosted_level))
       return;
 
-    StackFrame itf = new StackFrame(1, true);
+    StackFrame callStack = new StackFrame(1, true);
 
     I3Trace.wrap_warning_at_level(topic_handle,
         boosted_level,
-        Impl.GetTraceFunctionNameFromStackFrame(itf),
-        (itf == null) ? String.Empty : itf.GetFileName(),
-        (itf == null) ? 0 : itf.GetFileLineNumber(),
+        Impl.GetTraceFunctionNameFromStackFrame(callStack),
+        (callStack == null) ? String.Empty : callStack.GetFileName(),
+        (callStack == null) ? 0 : callStack.GetFileLineNumber(),
         format, true /*compiledIn*/, data);
   }
 
@@ -344,13 +344,13 @@ public abstract class BoostedTopicTracer : TopicTracer {
         !I3Trace.should_trace(topic_handle, boosted_level))
       return;
 
-    StackFrame itf = new StackFrame(1, true);
+    StackFrame callStack = new StackFrame(1, true);
 
     I3Trace.wrap_warning_at_level(topic_handle,
         boosted_level,
-        Impl.GetTraceFunctionNameFromStackFrame(itf),
-        (itf == null) ? String.Empty : itf.GetFileName(),
-        (itf == null) ? 0 : itf.GetFileLineNumber(),
+        Impl.GetTraceFunctionNameFromStackFrame(callStack),
+        (callStack == null) ? String.Empty : callStack.GetFileName(),
+        (callStack == null) ? 0 : callStack.GetFileLineNumber(),
         format, true /*compiledIn*/, data);
   }
 
@@ -385,13 +385,13 @@ public abstract class BoostedTopicTracer : TopicTracer {
         !I3Trace.should_trace(topic_handle, boosted_level))
       return;
 
-    StackFrame itf = new StackFrame(1, true);
+    StackFrame callStack = new StackFrame(1, true);
 
     I3Trace.wrap_note_at_level(topic_handle,
         boosted_level,
-        Impl.GetTraceFunctionNameFromStackFrame(itf),
-        (itf == null) ? String.Empty : itf.GetFileName(),
-        (itf == null) ? 0 : itf.GetFileLineNumber(),
+        Impl.GetTraceFunctionNameFromStackFrame(callStack),
+        (callStack == null) ? String.Empty : callStack.GetFileName(),
+        (callStack == null) ? 0 : callStack.GetFileLineNumber(),
         format, true /*compiledIn*/, data);
   }
 
@@ -426,13 +426,13 @@ public abstract class BoostedTopicTracer : TopicTracer {
         !I3Trace.should_trace(topic_handle, boosted_level))
       return;
 
-    StackFrame itf = new StackFrame(1, true);
+    StackFrame callStack = new StackFrame(1, true);
 
     I3Trace.wrap_note_at_level(topic_handle,
         boosted_level,
-        Impl.GetTraceFunctionNameFromStackFrame(itf),
-        (itf == null) ? String.Empty : itf.GetFileName(),
-        (itf == null) ? 0 : itf.GetFileLineNumber(),
+        Impl.GetTraceFunctionNameFromStackFrame(callStack),
+        (callStack == null) ? String.Empty : callStack.GetFileName(),
+        (callStack == null) ? 0 : callStack.GetFileLineNumber(),
         format, true /*compiledIn*/, data);
   }
 
@@ -467,13 +467,13 @@ public abstract class BoostedTopicTracer : TopicTracer {
         !I3Trace.should_trace(topic_handle, boosted_level))
       return;
 
-    StackFrame itf = new StackFrame(1, true);
+    StackFrame callStack = new StackFrame(1, true);
 
     I3Trace.wrap_note_at_level(topic_handle,
         boosted_level,
-        Impl.GetTraceFunctionNameFromStackFrame(itf),
-        (itf == null) ? String.Empty : itf.GetFileName(),
-        (itf == null) ? 0 : itf.GetFileLineNumber(),
+        Impl.GetTraceFunctionNameFromStackFrame(callStack),
+        (callStack == null) ? String.Empty : callStack.GetFileName(),
+        (callStack == null) ? 0 : callStack.GetFileLineNumber(),
         format, true /*compiledIn*/, data);
   }
 
@@ -508,13 +508,13 @@ public abstract class BoostedTopicTracer : TopicTracer {
         !I3Trace.should_trace(topic_handle, boosted_level))
       return;
 
-    StackFrame itf = new StackFrame(1, true);
+    StackFrame callStack = new StackFrame(1, true);
 
     I3Trace.wrap_note_at_level(topic_handle,
         boosted_level,
-        Impl.GetTraceFunctionNameFromStackFrame(itf),
-        (itf == null) ? String.Empty : itf.GetFileName(),
-        (itf == null) ? 0 : itf.GetFileLineNumber(),
+        Impl.GetTraceFunctionNameFromStackFrame(callStack),
+        (callStack == null) ? String.Empty : callStack.GetFileName(),
+        (callStack == null) ? 0 : callStack.GetFileLineNumber(),
         format, true /*compiledIn*/, data);
   }
 
@@ -554,15 +554,15 @@ public abstract class BoostedTopicTracer : TopicTracer {
     object[] exception_object = new object[]{
       Impl.GetExceptionMessage(exception) };
 
-    StackFrame itf = new StackFrame(1, true);
+    StackFrame callStack = new StackFrame(1, true);
 
     // The format only refers to the message, the single argument, so the writer receives the
     // message text as data rather than as a format string.
     I3Trace.wrap_error_at_level(topic_handle,
         boosted_level,
-        Impl.GetTraceFunctionNameFromStackFrame(itf),
-        (itf == null) ? String.Empty : itf.GetFileName(),
-        (itf == null) ? 0 : itf.GetFileLineNumber(),
+        Impl.GetTraceFunctionNameFromStackFrame(callStack),
+        (callStack == null) ? String.Empty : callStack.GetFileName(),
+        (callStack == null) ? 0 : callStack.GetFileLineNumber(),
         "{0}", true /*compiledIn*/, exception_object);
   }
 
@@ -610,13 +610,13 @@ public abstract class BoostedTopicTracer : TopicTracer {
     // unchanged. A null data array is treated as empty.
     data[data.Length - 1] = Impl.GetExceptionMessage(exception);
 
-    StackFrame itf = new StackFrame(1, true);
+    StackFrame callStack = new StackFrame(1, true);
 
     I3Trace.wrap_error_at_level(topic_handle,
         boosted_level,
-        Impl.GetTraceFunctionNameFromStackFrame(itf),
-        (itf == null) ? String.Empty : itf.GetFileName(),
-        (itf == null) ? 0 : itf.GetFileLineNumber(),
+        Impl.GetTraceFunctionNameFromStackFrame(callStack),
+        (callStack == null) ? String.Empty : callStack.GetFileName(),
+        (callStack == null) ? 0 : callStack.GetFileLineNumber(),
         format, true /*compiledIn*/, data);
   }
 

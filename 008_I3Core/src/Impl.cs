@@ -1,8 +1,8 @@
 internal sealed class Impl
 {
- [System.Runtime.InteropServices.DllImport("i3core-w32r-20-2.dll", EntryPoint = "i3core_managed_init")]
+ [System.Runtime.InteropServices.DllImport(I3Core.Constants.I3CORE_LIB_NAME, EntryPoint = "i3core_managed_init")]
  internal static extern void i3core_managed_init();
- [System.Runtime.InteropServices.DllImport("i3core-w32r-20-2.dll", EntryPoint = "i3core_managed_fini")]
+ [System.Runtime.InteropServices.DllImport(I3Core.Constants.I3CORE_LIB_NAME, EntryPoint = "i3core_managed_fini")]
  internal static extern void i3core_managed_fini();
 
  private static bool _Initialized = false;
