@@ -136,18 +136,18 @@ namespace PELMEDEX.Ion.Serialization
 
                 // Subcodes 0 to 7 are the byte count itself, so a 5-byte blob costs only the tag
                 // byte plus its data.
-                if (subcode <= 7)
+                if (subcode <= (int) impl.ESubcodeBinary.eSubcodeBinary_Size_7)
                 {
                     size = (uint) subcode;
                 }
-                else if (subcode == 8)
+                else if (subcode == (int) impl.ESubcodeBinary.eSubcodeBinary_Size_8bits)
                 {
                     byte[] buffer = new byte[1];
 
                     this.impl_read_checked(buffer, 1);
                     size = buffer[0];
                 }
-                else if (subcode == 9)
+                else if (subcode == (int) impl.ESubcodeBinary.eSubcodeBinary_Size_16bits)
                 {
                     byte[] buffer = new byte[2];
 
@@ -157,7 +157,7 @@ namespace PELMEDEX.Ion.Serialization
                     intrinsics.from_big_endian(buffer);
                     size = BitConverter.ToUInt16(buffer, 0);
                 }
-                else if (subcode == 10)
+                else if (subcode == (int) impl.ESubcodeBinary.eSubcodeBinary_Size_32bits)
                 {
                     byte[] buffer = new byte[4];
 
@@ -298,18 +298,18 @@ namespace PELMEDEX.Ion.Serialization
             {
                 uint size = 0;
 
-                if (subcode <= 7)
+                if (subcode <= (int) impl.ESubcodeBinary.eSubcodeBinary_Size_7)
                 {
                     size = (uint) subcode;
                 }
-                else if (subcode == 8)
+                else if (subcode == (int) impl.ESubcodeBinary.eSubcodeBinary_Size_8bits)
                 {
                     byte[] buffer = new byte[1];
 
                     this.impl_read_checked(buffer, 1);
                     size = buffer[0];
                 }
-                else if (subcode == 9)
+                else if (subcode == (int) impl.ESubcodeBinary.eSubcodeBinary_Size_16bits)
                 {
                     byte[] buffer = new byte[2];
 
@@ -317,7 +317,7 @@ namespace PELMEDEX.Ion.Serialization
                     intrinsics.from_big_endian(buffer);
                     size = BitConverter.ToUInt16(buffer, 0);
                 }
-                else if (subcode == 10)
+                else if (subcode == (int) impl.ESubcodeBinary.eSubcodeBinary_Size_32bits)
                 {
                     byte[] buffer = new byte[4];
 
@@ -399,18 +399,18 @@ namespace PELMEDEX.Ion.Serialization
             {
                 uint size = 0;
 
-                if (subcode <= 7)
+                if (subcode <= (int) impl.ESubcodeBinary.eSubcodeBinary_Size_7)
                 {
                     size = (uint) subcode;
                 }
-                else if (subcode == 8)
+                else if (subcode == (int) impl.ESubcodeBinary.eSubcodeBinary_Size_8bits)
                 {
                     byte[] buffer = new byte[1];
 
                     this.impl_read_checked(buffer, 1);
                     size = buffer[0];
                 }
-                else if (subcode == 9)
+                else if (subcode == (int) impl.ESubcodeBinary.eSubcodeBinary_Size_16bits)
                 {
                     byte[] buffer = new byte[2];
 
@@ -418,7 +418,7 @@ namespace PELMEDEX.Ion.Serialization
                     intrinsics.from_big_endian(buffer);
                     size = BitConverter.ToUInt16(buffer, 0);
                 }
-                else if (subcode == 10)
+                else if (subcode == (int) impl.ESubcodeBinary.eSubcodeBinary_Size_32bits)
                 {
                     byte[] buffer = new byte[4];
 
@@ -643,15 +643,16 @@ namespace PELMEDEX.Ion.Serialization
 
             // Subcodes 0 to 7 are the count hint itself, with 0 meaning the element count is
             // unknown.
-            if (subcode >= 0 && subcode <= 7)
+            if (subcode >= 0 && subcode <= (int) impl.ESubcodeSequence.eSubcodeSequence_Count_7)
             {
                 countHint = (uint) subcode;
             }
-            else if (subcode >= 8 && subcode <= 11)
+            else if (subcode >= (int) impl.ESubcodeSequence.eSubcodeSequence_Count_8bits &&
+                     subcode <= (int) impl.ESubcodeSequence.eSubcodeSequence_Count_64bits)
             {
                 // Subcodes 8 to 11 select a 1-, 2-, 4- or 8-byte count field; read_size takes the
                 // power of two, e.g. subcode 10 means a 4-byte count.
-                countHint = this.read_size(subcode - 8);
+                countHint = this.read_size(subcode - (int) impl.ESubcodeSequence.eSubcodeSequence_Count_8bits);
             }
             else
             {
@@ -967,12 +968,12 @@ namespace PELMEDEX.Ion.Serialization
 
             if (subcode <= (int) impl.ESubcodeBinary.eSubcodeBinary_Size_32bits)
             {
-                if (subcode == 0)
+                if (subcode == (int) impl.ESubcodeBinary.eSubcodeBinary_Empty)
                 {
                     // When reading an empty string, it's very fast...
                     return;
                 }
-                else if (subcode <= 7)
+                else if (subcode <= (int) impl.ESubcodeBinary.eSubcodeBinary_Size_7)
                 {
                     // Subcodes 1 to 7 are the payload length, so the skip count is the subcode
                     // itself.
@@ -2761,7 +2762,7 @@ namespace PELMEDEX.Ion.Serialization
                     // Integer subcodes from 8bits up to 10 carry 1, 2 or 4 payload bytes; 0, +1
                     // and -1 carry none.
                     if (subcode >= (int) impl.ESubcodeInteger.eSubcodeInteger_8bits &&
-                        subcode <= 10)
+                        subcode <= (int) impl.ESubcodeInteger.eSubcodeInteger_512bits)
                     {
                         // Payload width is 2^(subcode − 8bits) bytes, e.g. the first sized subcode
                         // gives 1 byte.
@@ -3030,7 +3031,7 @@ namespace PELMEDEX.Ion.Serialization
             }
 
             if (subcode < (int) impl.ESubcodeInteger.eSubcodeInteger_8bits ||
-                subcode > 10)
+                subcode > (int) impl.ESubcodeInteger.eSubcodeInteger_512bits)
             {
                 this.impl_throw_unexpected_tag();
             }
@@ -3152,7 +3153,7 @@ namespace PELMEDEX.Ion.Serialization
             }
 
             if (subcode < (int) impl.ESubcodeInteger.eSubcodeInteger_8bits ||
-                subcode > 10)
+                subcode > (int) impl.ESubcodeInteger.eSubcodeInteger_512bits)
             {
                 this.impl_throw_unexpected_tag();
             }
@@ -3361,7 +3362,7 @@ namespace PELMEDEX.Ion.Serialization
 
 						// eSubcodeTime_32bits holds the number of nanoseconds since
 						// the unix epoch.
-						timeValue = DateTime.FromFileTimeUtc(nsecs / 100 + 116444736000000000L);
+						timeValue = DateTime.FromFileTimeUtc(nsecs / 100 + impl.FILETIME_TO_EPOCH_OFFSET);
 					}
 					break;
 
@@ -3374,7 +3375,7 @@ namespace PELMEDEX.Ion.Serialization
 
 						// eSubcodeTime_64bits holds the number of nanoseconds since
 						// the unix epoch.
-						timeValue = DateTime.FromFileTimeUtc(nsecs / 100 + 116444736000000000L);
+						timeValue = DateTime.FromFileTimeUtc(nsecs / 100 + impl.FILETIME_TO_EPOCH_OFFSET);
 					}
 					break;
 

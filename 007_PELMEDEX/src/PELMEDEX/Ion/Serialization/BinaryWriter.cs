@@ -96,7 +96,7 @@ namespace PELMEDEX.Ion.Serialization
         {
             FinalizePreviousElement();
 
-            impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Null, 0));
+            impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Null, (byte)impl.ESubcodeNull.eSubcodeNull_Null));
         }
 
         /// <summary>
@@ -108,11 +108,11 @@ namespace PELMEDEX.Ion.Serialization
 
             if (value == true)
             {
-                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Boolean, 1));
+                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Boolean, (byte)impl.ESubcodeBoolean.eSubcodeBoolean_true));
             }
             else
             {
-                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Boolean, 0));
+                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Boolean, (byte)impl.ESubcodeBoolean.eSubcodeBoolean_false));
             }
         }
         public override void WriteIntBigEndian(byte[] p, int size)
@@ -123,7 +123,7 @@ namespace PELMEDEX.Ion.Serialization
             int bytesOffset = 0;
 
             // Check for sign extension prefix
-            byte signMask = (byte)((int)((sbyte)p[bytesOffset]) >> (byte)7);
+            byte signMask = (byte)((sbyte)p[bytesOffset] >> 7);
             while (numBytes != 0)
             {
                 if (p[bytesOffset] != signMask)
@@ -149,12 +149,12 @@ namespace PELMEDEX.Ion.Serialization
                 if (signMask == 0)
                 {
                     // 0
-                    impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, 0));
+                    impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_0));
                 }
                 else
                 {
                     // -1
-                    impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, 2));
+                    impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_neg1));
                 }
 
                 return;
@@ -166,7 +166,7 @@ namespace PELMEDEX.Ion.Serialization
                 if (p[bytesOffset] == 1)
                 {
                     // 1
-                    impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, 1));
+                    impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_pos1));
                     return;
                 }
             }
@@ -176,7 +176,7 @@ namespace PELMEDEX.Ion.Serialization
             {
                 var buf = new Byte[2];
 
-                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, 4);
+                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_8bits);
                 buf[1] = p[bytesOffset];
 
                 impl_write(buf, 2);
@@ -185,7 +185,7 @@ namespace PELMEDEX.Ion.Serialization
             {
                 var buf = new Byte[3];
 
-                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, 5);
+                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_16bits);
                 buf[1] = p[bytesOffset];
                 buf[2] = p[bytesOffset+1];
 
@@ -194,34 +194,34 @@ namespace PELMEDEX.Ion.Serialization
             else // Larger numbers
             {
                 Byte[] buf = new Byte[256];
-                uint size2;
+                uint paddedSize;
                 // The payload is widened to the next of 4, 8, 16, 32 or 64 bytes. Anything needing
                 // more than 64 bytes (512 bits) is rejected. For example, numBytes 3 is written as
                 // tag 6 plus 4 bytes.
                 if (numBytes <= 4) // Handle 4 byte numbers
                 {
-                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, 6);
-                    size2 = 4;
+                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_32bits);
+                    paddedSize = 4;
                 }
                 else if (numBytes <= 8) // Handle 8 byte numbers
                 {
-                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, 7);
-                    size2 = 8;
+                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_64bits);
+                    paddedSize = 8;
                 }
                 else if (numBytes <= 16) // Handle 16 byte numbers
                 {
-                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, 8);
-                    size2 = 16;
+                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_128bits);
+                    paddedSize = 16;
                 }
                 else if (numBytes <= 32) // Handle 32 byte numbers
                 {
-                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, 9);
-                    size2 = 32;
+                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_256bits);
+                    paddedSize = 32;
                 }
                 else if (numBytes <= 64) // Handle 64 byte numbers
                 {
-                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, 10);
-                    size2 = 64;
+                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_SignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_512bits);
+                    paddedSize = 64;
                 }
                 else
                 {
@@ -229,15 +229,15 @@ namespace PELMEDEX.Ion.Serialization
                 }
 
                 // Copy the bytes to the buffer
-                if (size >= size2)
+                if (size >= paddedSize)
                 {
                     // Special case for sized greater than or equal data size.
-                    System.Array.Copy(p, (long)(size - size2), buf, 1, (long)size2);
+                    System.Array.Copy(p, (long)(size - paddedSize), buf, 1, (long)paddedSize);
                 }
                 else
                 {
                     // Write prefix.
-                    int numPrefix = (int)size2 - (int)numBytes;
+                    int numPrefix = (int)paddedSize - (int)numBytes;
                     if (numPrefix != 0)
                     {
                         for (int i = 0; i < numPrefix; ++i)
@@ -249,7 +249,7 @@ namespace PELMEDEX.Ion.Serialization
                 }
 
                 // Write the whole buffer.
-                impl_write(buf, size2 + 1);
+                impl_write(buf, paddedSize + 1);
             }
         }
 
@@ -276,7 +276,7 @@ namespace PELMEDEX.Ion.Serialization
             // Check for cases where there is no magnitude
             if (numBytes == 0)
             {
-                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_UnsignedInteger, 0));
+                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_UnsignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_0));
 
                 return;
             }
@@ -287,7 +287,7 @@ namespace PELMEDEX.Ion.Serialization
                 if (p[bytesOffset] == 1)
                 {
                     // 1
-                    impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_UnsignedInteger, 1));
+                    impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_UnsignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_pos1));
                     return;
                 }
             }
@@ -297,7 +297,7 @@ namespace PELMEDEX.Ion.Serialization
             {
                 var buf = new Byte[2];
 
-                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_UnsignedInteger, 4);
+                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_UnsignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_8bits);
                 buf[1] = p[bytesOffset];
 
                 impl_write(buf, 2);
@@ -306,7 +306,7 @@ namespace PELMEDEX.Ion.Serialization
             {
                 var buf = new Byte[3];
 
-                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_UnsignedInteger, 5);
+                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_UnsignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_16bits);
                 buf[1] = p[bytesOffset];
                 buf[2] = p[bytesOffset + 1];
 
@@ -315,31 +315,31 @@ namespace PELMEDEX.Ion.Serialization
             else // Larger numbers
             {
                 Byte[] buf = new Byte[256];
-                uint size2;
+                uint paddedSize;
                 if (numBytes <= 4) // Handle 4 byte numbers
                 {
-                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_UnsignedInteger, 6);
-                    size2 = 4;
+                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_UnsignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_32bits);
+                    paddedSize = 4;
                 }
                 else if (numBytes <= 8) // Handle 8 byte numbers
                 {
-                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_UnsignedInteger, 7);
-                    size2 = 8;
+                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_UnsignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_64bits);
+                    paddedSize = 8;
                 }
                 else if (numBytes <= 16) // Handle 16 byte numbers
                 {
-                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_UnsignedInteger, 8);
-                    size2 = 16;
+                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_UnsignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_128bits);
+                    paddedSize = 16;
                 }
                 else if (numBytes <= 32) // Handle 32 byte numbers
                 {
-                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_UnsignedInteger, 9);
-                    size2 = 32;
+                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_UnsignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_256bits);
+                    paddedSize = 32;
                 }
                 else if (numBytes <= 64) // Handle 64 byte numbers
                 {
-                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_UnsignedInteger, 10);
-                    size2 = 64;
+                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_UnsignedInteger, (byte)impl.ESubcodeInteger.eSubcodeInteger_512bits);
+                    paddedSize = 64;
                 }
                 else
                 {
@@ -347,15 +347,15 @@ namespace PELMEDEX.Ion.Serialization
                 }
 
                 // Copy the bytes to the buffer
-                if (size >= size2)
+                if (size >= paddedSize)
                 {
                     // Special case for sized greater than or equal data size.
-                    System.Array.Copy(p, (long)(size - size2), buf, 1, (long)size2);
+                    System.Array.Copy(p, (long)(size - paddedSize), buf, 1, (long)paddedSize);
                 }
                 else
                 {
                     // Write prefix.
-                    int numPrefix = (int)size2 - (int)numBytes;
+                    int numPrefix = (int)paddedSize - (int)numBytes;
                     if (numPrefix != 0)
                     {
                         for (int i = 0; i < numPrefix; ++i)
@@ -367,7 +367,7 @@ namespace PELMEDEX.Ion.Serialization
                 }
 
                 // Write the whole buffer.
-                impl_write(buf, size2 + 1);
+                impl_write(buf, paddedSize + 1);
             }
         }
 
@@ -381,21 +381,21 @@ namespace PELMEDEX.Ion.Serialization
             // Check for 0
             if (value == 0.0)
             {
-                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_IEEE754, 0));
+                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_IEEE754, (byte)impl.ESubcodeIEEE754.eSubcodeIEEE754_0));
                 return;
             }
 
             // Check for -1
             if (value == -1.0)
             {
-                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_IEEE754, 2));
+                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_IEEE754, (byte)impl.ESubcodeIEEE754.eSubcodeIEEE754_neg1));
                 return;
             }
 
             // Check for 1
             if (value == 1.0)
             {
-                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_IEEE754, 1));
+                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_IEEE754, (byte)impl.ESubcodeIEEE754.eSubcodeIEEE754_pos1));
                 return;
             }
 
@@ -415,7 +415,7 @@ namespace PELMEDEX.Ion.Serialization
                     if (data[2] == 0x00)
                     {
                         // 2 byte float
-                        buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_IEEE754, 4);
+                        buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_IEEE754, (byte)impl.ESubcodeIEEE754.eSubcodeIEEE754_double_2);
                         System.Array.Copy(data, 0, buf, 1, 2);
 
                         impl_write(buf, 3);
@@ -423,7 +423,7 @@ namespace PELMEDEX.Ion.Serialization
                     else
                     {
                         // 3 byte float
-                        buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_IEEE754, 5);
+                        buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_IEEE754, (byte)impl.ESubcodeIEEE754.eSubcodeIEEE754_double_3);
                         System.Array.Copy(data, 0, buf, 1, 3);
 
                         impl_write(buf, 4);
@@ -432,7 +432,7 @@ namespace PELMEDEX.Ion.Serialization
                 else
                 {
                     // 4 byte float
-                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_IEEE754, 6);
+                    buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_IEEE754, (byte)impl.ESubcodeIEEE754.eSubcodeIEEE754_double_4);
                     System.Array.Copy(data, 0, buf, 1, 4);
 
                     impl_write(buf, 5);
@@ -441,7 +441,7 @@ namespace PELMEDEX.Ion.Serialization
             else
             {
                 // 8 byte float
-                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_IEEE754, 7);
+                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_IEEE754, (byte)impl.ESubcodeIEEE754.eSubcodeIEEE754_double_8);
                 System.Array.Copy(data, 0, buf, 1, 8);
 
                 impl_write(buf, 9);
@@ -468,7 +468,7 @@ namespace PELMEDEX.Ion.Serialization
             if (value == DateTime.MaxValue)
             {
                 // Close to +infinity value.
-                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_AbsoluteTime, 1));
+                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_AbsoluteTime, (byte)impl.ESubcodeTime.eSubcodeTime_Infinite));
                 return;
             }
 
@@ -478,21 +478,21 @@ namespace PELMEDEX.Ion.Serialization
 
             // Check that the datetime is not before Jan 1, 1970, and that it is small enough to be converted to nanoseconds
             // without an overflow
-            if (ticksUtc < 116444736000000000L || (ticksUtc - 116444736000000000L) > 92233720368547758L)
+            if (ticksUtc < impl.FILETIME_TO_EPOCH_OFFSET || (ticksUtc - impl.FILETIME_TO_EPOCH_OFFSET) > 92233720368547758L)
             {
                 // assume out of range
                 throw new ArgumentOutOfRangeException("value");
             }
 
             // Convert to nanoseconds since Jan 1, 1970.
-            ticksUtc = (ticksUtc - 116444736000000000L) * 100L;
+            ticksUtc = (ticksUtc - impl.FILETIME_TO_EPOCH_OFFSET) * 100L;
 
 
             // Exactly Jan 1, 1970 (0 ns) is written as a tag byte alone.
             if (ticksUtc == 0)
             {
                 // Smallest allowed value.
-                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_AbsoluteTime, 0));
+                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_AbsoluteTime, (byte)impl.ESubcodeTime.eSubcodeTime_Zero));
                 return;
             }
 
@@ -501,7 +501,7 @@ namespace PELMEDEX.Ion.Serialization
             {
                 // 4 byte time value.
                 byte[] buf = new byte[5];
-                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_AbsoluteTime, 4);
+                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_AbsoluteTime, (byte)impl.ESubcodeTime.eSubcodeTime_32bits);
                 buf[1] = (byte)(ticksUtc >> 24);
                 buf[2] = (byte)(ticksUtc >> 16);
                 buf[3] = (byte)(ticksUtc >> 8);
@@ -515,7 +515,7 @@ namespace PELMEDEX.Ion.Serialization
             {
                 byte[] buf = new byte[9];
                 // 8 byte time value.
-                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_AbsoluteTime, 5);
+                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_AbsoluteTime, (byte)impl.ESubcodeTime.eSubcodeTime_64bits);
                 buf[1] = (byte)(ticksUtc >> 56);
                 buf[2] = (byte)(ticksUtc >> 48);
                 buf[3] = (byte)(ticksUtc >> 40);
@@ -539,14 +539,14 @@ namespace PELMEDEX.Ion.Serialization
             if (value == Int64.MaxValue)
             {
                 // +Infinity.
-                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_RelativeTime, 1));
+                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_RelativeTime, (byte)impl.ESubcodeTime.eSubcodeTime_Infinite));
                 return;
             }
 
             if (value == 0)
             {
                 // 0.
-                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_RelativeTime, 0));
+                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_RelativeTime, (byte)impl.ESubcodeTime.eSubcodeTime_Zero));
                 return;
             }
 
@@ -554,7 +554,7 @@ namespace PELMEDEX.Ion.Serialization
             {
                 // 4 byte time value.
                 byte[] buf = new byte[5];
-                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_RelativeTime, 4);
+                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_RelativeTime, (byte)impl.ESubcodeTime.eSubcodeTime_32bits);
                 buf[1] = (byte)(value >> 24);
                 buf[2] = (byte)(value >> 16);
                 buf[3] = (byte)(value >> 8);
@@ -566,7 +566,7 @@ namespace PELMEDEX.Ion.Serialization
             {
                 // 8 byte time value.
                 byte[] buf = new byte[9];
-                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_RelativeTime, 5);
+                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_RelativeTime, (byte)impl.ESubcodeTime.eSubcodeTime_64bits);
                 buf[1] = (byte)(value >> 56);
                 buf[2] = (byte)(value >> 48);
                 buf[3] = (byte)(value >> 40);
@@ -590,7 +590,7 @@ namespace PELMEDEX.Ion.Serialization
             // Special case for null guid
             if (value == System.Guid.Empty)
             {
-                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Uuid, 0));
+                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Uuid, (byte)impl.ESubcodeUuid.eSubcodeUuid_Null));
                 return;
             }
 
@@ -599,7 +599,7 @@ namespace PELMEDEX.Ion.Serialization
             byte[] data = value.ToByteArray();
             var buf = new byte[1 + 16]; // 17 byte buffer
 
-            buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Uuid, 1);
+            buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Uuid, (byte)impl.ESubcodeUuid.eSubcodeUuid_128bits);
             System.Array.Copy(data, 0, buf, 1, 16);
 
             impl_write(buf, 17);
@@ -627,7 +627,7 @@ namespace PELMEDEX.Ion.Serialization
             if (numCharsRead == 0)
             {
                 // Empty string.
-                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_String, 0));
+                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_String, (byte)impl.ESubcodeBinary.eSubcodeBinary_Empty));
             }
             else if (numCharsRead < 8192 - 1)
             {
@@ -659,7 +659,7 @@ namespace PELMEDEX.Ion.Serialization
                     // Check for EOS
                     if (numCharsRead == 0)
                     {
-                        impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_String, 15));
+                        impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_String, (byte)impl.ESubcodeBinary.eSubcodeBinary_ChunkEnd));
                         break;
                     }
 
@@ -672,7 +672,7 @@ namespace PELMEDEX.Ion.Serialization
 
 
                         // Write null terminator.
-                        impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_String, 15));
+                        impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_String, (byte)impl.ESubcodeBinary.eSubcodeBinary_ChunkEnd));
                         break;
                     }
 
@@ -713,7 +713,7 @@ namespace PELMEDEX.Ion.Serialization
             if (size == 0)
             {
                 // Empty stream
-                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Binary, 0));
+                impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Binary, (byte)impl.ESubcodeBinary.eSubcodeBinary_Empty));
                 return;
             }
 
@@ -737,7 +737,7 @@ namespace PELMEDEX.Ion.Serialization
                 if (size == 0)
                 {
                     // Write trailing null terminator.
-                    impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Binary, 15));
+                    impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Binary, (byte)impl.ESubcodeBinary.eSubcodeBinary_ChunkEnd));
                     break;
                 }
 
@@ -748,7 +748,7 @@ namespace PELMEDEX.Ion.Serialization
                     write_binary_aux_chunk_cont(impl.ETypePrefix.eTypePrefix_Binary, p, 0, (uint)size);
 
                     // Write trailing null terminator.
-                    impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Binary, 15));
+                    impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Binary, (byte)impl.ESubcodeBinary.eSubcodeBinary_ChunkEnd));
                     break;
                 }
 
@@ -773,7 +773,7 @@ namespace PELMEDEX.Ion.Serialization
         public override void WriteSequenceStart()
         {
             FinalizePreviousElement();
-            impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Sequence, 0));
+            impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Sequence, (byte)impl.ESubcodeSequence.eSubcodeSequence_Start));
 
             m_sequencesStack.Push(new SequenceStackItem());
         }
@@ -799,7 +799,7 @@ namespace PELMEDEX.Ion.Serialization
             {
                 // BYTE counthint.
                 var buf = new byte[2];
-                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Sequence, 8);
+                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Sequence, (byte)impl.ESubcodeSequence.eSubcodeSequence_Count_8bits);
                 buf[1] = (byte)(countHint);
                 impl_write(buf, 2);
             }
@@ -807,7 +807,7 @@ namespace PELMEDEX.Ion.Serialization
             {
                 // USHORT counthint.
                 var buf = new byte[3];
-                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Sequence, 9);
+                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Sequence, (byte)impl.ESubcodeSequence.eSubcodeSequence_Count_16bits);
                 buf[1] = (byte)(countHint >> 8);
                 buf[2] = (byte)(countHint);
                 impl_write(buf, 3);
@@ -816,7 +816,7 @@ namespace PELMEDEX.Ion.Serialization
             {
                 // Signed 32-bit counthint;
                 var buf = new byte[5];
-                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Sequence, 10);
+                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Sequence, (byte)impl.ESubcodeSequence.eSubcodeSequence_Count_32bits);
                 buf[1] = (byte)(countHint >> 24);
                 buf[2] = (byte)(countHint >> 16);
                 buf[3] = (byte)(countHint >> 8);
@@ -828,7 +828,7 @@ namespace PELMEDEX.Ion.Serialization
                 // Not using 64 bit serialization at this time.  Resolve to 32-bit
                 // DWORD counthint
                 var buf = new byte[9];
-                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Sequence, 11);
+                buf[0] = impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Sequence, (byte)impl.ESubcodeSequence.eSubcodeSequence_Count_64bits);
                 buf[1] = (byte)(countHint >> 24);
                 buf[2] = (byte)(countHint >> 16);
                 buf[3] = (byte)(countHint >> 8);
@@ -862,7 +862,7 @@ namespace PELMEDEX.Ion.Serialization
             }
 
             ++stackItem.m_separators;
-            impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Sequence, 14));
+            impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Sequence, (byte)impl.ESubcodeSequence.eSubcodeSequence_Separator));
         }
 
         public override void WriteSequenceEnd()
@@ -884,7 +884,7 @@ namespace PELMEDEX.Ion.Serialization
                 throw new SequenceElementCountException(String.Format("Number of elements added to sequence does not match count hint.  CountHint={0}, Added={1}", stackItem.m_countHint, stackItem.m_separators+1));
             }
 
-            impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Sequence, 15));
+            impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Sequence, (byte)impl.ESubcodeSequence.eSubcodeSequence_End));
         }
 
         /// <summary>
@@ -919,12 +919,12 @@ namespace PELMEDEX.Ion.Serialization
 
         private void write_marker_start_tag()
         {
-            impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Marker, 0));
+            impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Marker, (byte)impl.ESubcodeMarker.eSubcodeMarker_Start));
         }
 
         private void write_marker_end_tag()
         {
-            impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Marker, 15));
+            impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Marker, (byte)impl.ESubcodeMarker.eSubcodeMarker_End));
         }
 
         private bool has_open_sequences()
@@ -946,7 +946,7 @@ namespace PELMEDEX.Ion.Serialization
                 if(size == 0)
                 {
                     // Empty
-                    impl_write_byte(impl.make_binary_tag_byte(typePrefix, 0));
+                    impl_write_byte(impl.make_binary_tag_byte(typePrefix, (byte)impl.ESubcodeBinary.eSubcodeBinary_Empty));
                 }
                 else
                 {
@@ -960,7 +960,7 @@ namespace PELMEDEX.Ion.Serialization
             else if(size < 256)
             {
                 // Write out header
-                buf[0] = impl.make_binary_tag_byte(typePrefix, 8);
+                buf[0] = impl.make_binary_tag_byte(typePrefix, (byte)impl.ESubcodeBinary.eSubcodeBinary_Size_8bits);
                 buf[1] = (byte)size;
                 impl_write(buf, 2);
 
@@ -970,7 +970,7 @@ namespace PELMEDEX.Ion.Serialization
             else if(size < 65536)
             {
                 // Write out header
-                buf[0] = impl.make_binary_tag_byte(typePrefix, 9);
+                buf[0] = impl.make_binary_tag_byte(typePrefix, (byte)impl.ESubcodeBinary.eSubcodeBinary_Size_16bits);
                 buf[1] = (byte)(size >> 8);
                 buf[2] = (byte)(size & 0xFF);
                 impl_write(buf, 3);
@@ -981,7 +981,7 @@ namespace PELMEDEX.Ion.Serialization
             else
             {
                 // Write out header
-                buf[0] = impl.make_binary_tag_byte(typePrefix, 10);
+                buf[0] = impl.make_binary_tag_byte(typePrefix, (byte)impl.ESubcodeBinary.eSubcodeBinary_Size_32bits);
                 buf[1] = (byte)(size >> 24);
                 buf[2] = (byte)(size >> 16);
                 buf[3] = (byte)(size >> 8);
@@ -1020,14 +1020,14 @@ namespace PELMEDEX.Ion.Serialization
             if (size < 256)
             {
                 byte[] buf = new byte[2];
-                buf[0] = impl.make_binary_tag_byte(typePrefix, 11);
+                buf[0] = impl.make_binary_tag_byte(typePrefix, (byte)impl.ESubcodeBinary.eSubcodeBinary_ChunkFirst_8bits);
                 buf[1] = (byte)size;
                 impl_write(buf, 2);
             }
             else
             {
                 byte[] buf = new byte[3];
-                buf[0] = impl.make_binary_tag_byte(typePrefix, 12);
+                buf[0] = impl.make_binary_tag_byte(typePrefix, (byte)impl.ESubcodeBinary.eSubcodeBinary_ChunkFirst_16bits);
                 buf[1] = (byte)(size >> 8);
                 buf[2] = (byte)size;
                 impl_write(buf, 3);
@@ -1056,14 +1056,14 @@ namespace PELMEDEX.Ion.Serialization
             if (size < 256)
             {
                 byte[] buf = new byte[2];
-                buf[0] = impl.make_binary_tag_byte(typePrefix, 13);
+                buf[0] = impl.make_binary_tag_byte(typePrefix, (byte)impl.ESubcodeBinary.eSubcodeBinary_ChunkCont_8bits);
                 buf[1] = (byte)size;
                 impl_write(buf, 2);
             }
             else
             {
                 byte[] buf = new byte[3];
-                buf[0] = impl.make_binary_tag_byte(typePrefix, 14);
+                buf[0] = impl.make_binary_tag_byte(typePrefix, (byte)impl.ESubcodeBinary.eSubcodeBinary_ChunkCont_16bits);
                 buf[1] = (byte)(size >> 8);
                 buf[2] = (byte)size;
                 impl_write(buf, 3);
@@ -1160,7 +1160,7 @@ namespace PELMEDEX.Ion.Serialization
 
                     // At least one chunk has gone out, so the element must end with the terminator
                     // tag.
-                    m_writer.impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Binary, 15));
+                    m_writer.impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_Binary, (byte)impl.ESubcodeBinary.eSubcodeBinary_ChunkEnd));
                 }
 
                 // Clearing m_writer marks the stream as closed. Every member checks it, and
@@ -1336,7 +1336,7 @@ namespace PELMEDEX.Ion.Serialization
                     }
                     
                     // Write null terminator
-                    m_writer.impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_String, 15));
+                    m_writer.impl_write_byte(impl.make_binary_tag_byte(impl.ETypePrefix.eTypePrefix_String, (byte)impl.ESubcodeBinary.eSubcodeBinary_ChunkEnd));
                 }
 
                 m_internalBuffer = null;

@@ -15,7 +15,7 @@ namespace PELMEDEX.Ion.Serialization
         /// <summary>
         /// Equal to Int64.MaxValue; WriteRelativeTimeNs writes this value as a bare 'P'.
         /// </summary>
-        private const long OBLETIX_DATETIME_INFINITE = 9223372036854775807;
+        private const long OBLETIX_DATETIME_INFINITE = Int64.MaxValue;
 
         private System.IO.TextWriter m_textOutput;
         private Stack<StackItem> m_stack;
@@ -721,10 +721,10 @@ namespace PELMEDEX.Ion.Serialization
             int dataRemaining = dataSize;
             int inputOffset = startOffset;
             int prevSegmentOffset = startOffset;
-            int ep = startOffset + dataRemaining;
+            int endOffset = startOffset + dataRemaining;
             if (m_options.AsciiOnly)
             {
-                while (inputOffset != ep)
+                while (inputOffset != endOffset)
                 {
                     char ch = data[inputOffset];
                     if (ch < lowSpace || ch == '"' || ch == '~' || ch > '~')
@@ -752,7 +752,7 @@ namespace PELMEDEX.Ion.Serialization
             }
             else
             {
-                while (inputOffset != ep)
+                while (inputOffset != endOffset)
                 {
                     char ch = data[inputOffset];
                     if (ch < lowSpace || ch == '"' || ch == '~' || ch == 0x7f)
